@@ -1,0 +1,62 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using HerbSmokingStart;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace HerbSmokingTests;
+
+/// <summary>The one stand-in world all tests share, started as the start starts it.</summary>
+internal static class World
+{
+    private static Session session;
+    private static readonly List<string> Output = new();
+
+    internal static Session Session
+    {
+        get
+        {
+            if (session != null) return session;
+            string config = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config", "local.valheim.herbsmoking.cfg");
+            if (File.Exists(config)) File.Delete(config);
+            ValheimWorld.Output = Output.Add;
+            BepInEx.Logging.Logger.Output = Output.Add;
+            session = new Session();
+            session.Start();
+            return session;
+        }
+    }
+
+    internal static Player Player => Session.Player;
+
+    /// <summary>Runs lines as typed into the start and returns what they printed.</summary>
+    internal static string Run(params string[] lines)
+    {
+        var s = Session;
+        Output.Clear();
+        foreach (string line in lines) Assert.True(s.Execute(line), "unknown line " + line);
+        return string.Join("\n", Output);
+    }
+
+    /// <summary>A clean slate for a test: debug commands on, empty inventory, no effects, full health, at home.</summary>
+    internal static void Reset(float x = 0f, float z = 0f)
+    {
+        var s = Session;
+        Run(":config Development | Enable debug console commands | true", ":inventory close");
+        foreach (var item in Player.GetInventory().GetAllItems().ToList()) Player.UnequipItem(item);
+        Player.GetInventory().RemoveAll();
+        foreach (var effect in Player.GetSEMan().GetStatusEffects().ToList()) Player.GetSEMan().RemoveStatusEffect(effect.NameHash(), true);
+        Player.SetHealth(Player.GetMaxHealth());
+        Run($":goto {x} {z}", ":wait 0.2");
+    }
+
+    internal static int Count(string prefab) =>
+        Player.GetInventory().GetAllItems().Where(i => i.m_dropPrefab?.name == prefab).Sum(i => i.m_stack);
+
+    internal static ItemDrop.ItemData Item(string prefab) =>
+        Player.GetInventory().GetAllItems().First(i => i.m_dropPrefab?.name == prefab);
+}
