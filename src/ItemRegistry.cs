@@ -48,8 +48,8 @@ internal static class ItemRegistry
     {
         ItemDrop.ItemData.SharedData data = item.m_shared;
         // As a Tool the item loses combat handling; the block, parry and force values are zeroed
-        // as well.
-        data.m_itemType = ItemDrop.ItemData.ItemType.Tool;
+        // as well. The mortar stays a two-handed item for its held animation.
+        if (data.m_itemType != ItemDrop.ItemData.ItemType.TwoHandedWeapon) data.m_itemType = ItemDrop.ItemData.ItemType.Tool;
         data.m_blockPower = 0.0f;
         data.m_blockPowerPerLevel = 0.0f;
         data.m_deflectionForce = 0.0f;

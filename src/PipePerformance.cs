@@ -249,7 +249,7 @@ internal sealed class PipePerformance : MonoBehaviour
                 // Left-arm bones hold the first authored frame throughout instead of following the
                 // curve.
                 var sparseLeft=PipeAssets.Sample(i,left?0:elapsed);
-                var parentScale=bones[i].parent.lossyScale,rigScale=transform.lossyScale;
+                Vector3 parentScale=bones[i].parent.lossyScale,rigScale=transform.lossyScale;
                 // This converts the authored offset from rig scale into the parent's local scale,
                 // so scaled rigs keep the authored positions.
                 Vector3 scale=new(rigScale.x/parentScale.x,rigScale.y/parentScale.y,rigScale.z/parentScale.z);

@@ -85,7 +85,7 @@ namespace ValheimHerbSmoking
         {
             PrefabManager.OnVanillaPrefabsAvailable -= Register;
             RuntimeSettings.Uninstall();
-            harmony?.UnpatchSelf();
+            harmony?.UnpatchAll(ModGuid);
         }
     }
 }

@@ -46,16 +46,16 @@ internal sealed class RuntimeTests : ConsoleCommand {
             Check(pipeRecipe.m_resources.Any(r => r.m_resItem.name == "Resin" && r.m_amount == Plugin.Settings.PipeResinCost.Value), "Runed Pipe resin cost");
             Check(!ZNetScene.instance.GetPrefab("fermenter").GetComponent<Fermenter>().m_conversion.Any(c => c.m_from.name.StartsWith("HerbSmoking")), "Vanilla fermenter modified");
             foreach (var entry in PlantRegistry.Plants) {
-                var grow = ZNetScene.instance.GetPrefab(entry.Cultivated);
+                var grow = ZNetScene.instance.GetPrefab(entry.plant);
                 var plant = grow.GetComponent<Plant>(); var piece = grow.GetComponent<Piece>();
-                Check(plant.m_biome == entry.Biome && plant.m_needCultivatedGround, $"Cultivation biome/ground: {entry.Cultivated}");
-                var stateIcon = db.GetItemPrefab(entry.Seed).GetComponent<ItemDrop>().m_itemData.GetIcon();
-                Check(piece.m_icon != null && piece.m_icon != stateIcon, $"Cultivator uses a dedicated strain bush icon: {entry.Cultivated}");
-                Check(plant.m_growTime > 0f && plant.m_growTimeMax >= plant.m_growTime && !plant.m_destroyIfCantGrow, $"Cultivation growth timing and safe wrong-biome behavior: {entry.Cultivated}");
-                Check(plant.m_grownPrefabs.Length == 1 && plant.m_grownPrefabs[0].GetComponent<Pickable>().m_itemPrefab.name == entry.GroundItem, $"Crop output: {entry.Cultivated}");
-                var requirements = piece.m_resources; Check(requirements.Length == 1 && requirements[0].m_resItem.name == entry.Seed && requirements[0].m_amount == 1, $"Cultivator seed cost: {entry.Cultivated}");
-                Check(db.GetItemPrefab("Cultivator").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces.Contains(grow), $"Cultivator table: {entry.Cultivated}");
-                Check(ZoneSystem.instance.m_vegetation.Count(v => v.m_prefab?.name == entry.Cultivated + "_Wild" && v.m_biome == entry.Biome) == 1, $"Wild vegetation: {entry.Cultivated}");
+                Check(plant.m_biome == entry.biome && plant.m_needCultivatedGround, $"Cultivation biome/ground: {entry.plant}");
+                var stateIcon = db.GetItemPrefab(entry.seed).GetComponent<ItemDrop>().m_itemData.GetIcon();
+                Check(piece.m_icon != null && piece.m_icon != stateIcon, $"Cultivator uses a dedicated strain bush icon: {entry.plant}");
+                Check(plant.m_growTime > 0f && plant.m_growTimeMax >= plant.m_growTime && !plant.m_destroyIfCantGrow, $"Cultivation growth timing and safe wrong-biome behavior: {entry.plant}");
+                Check(plant.m_grownPrefabs.Length == 1 && plant.m_grownPrefabs[0].GetComponent<Pickable>().m_itemPrefab.name == entry.raw, $"Crop output: {entry.plant}");
+                var requirements = piece.m_resources; Check(requirements.Length == 1 && requirements[0].m_resItem.name == entry.seed && requirements[0].m_amount == 1, $"Cultivator seed cost: {entry.plant}");
+                Check(db.GetItemPrefab("Cultivator").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces.Contains(grow), $"Cultivator table: {entry.plant}");
+                Check(ZoneSystem.instance.m_vegetation.Count(v => v.m_prefab?.name == entry.plant + "_Wild" && v.m_biome == entry.biome) == 1, $"Wild vegetation: {entry.plant}");
             }
             var mortarItem = db.GetItemPrefab("HerbSmoking_MortarAndPestle").GetComponent<ItemDrop>().m_itemData;
             Sprite mortarIcon = mortarItem.GetIcon(), pipeIcon = db.GetItemPrefab("HerbSmoking_WoodenPipe").GetComponent<ItemDrop>().m_itemData.GetIcon();

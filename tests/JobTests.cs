@@ -60,14 +60,14 @@ public class JobTests
     {
         Reset(1500f, 300f);
         Run("herb_give seed_black 2");
-        Player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Cultivator"), 1);
+        LocalPlayer.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Cultivator"), 1);
         Run(":use Cultivator", ":build cultivate", ":build HerbSmoking_PlantSkog");
         Assert.Equal(1, Count("HerbSmoking_SeedBlack"));
         Assert.Contains("Forced 1", Run("herb_grow 10"));
-        Assert.Single(UnityEngine.Object.FindObjectsOfType<Pickable>().Where(p => p.name.StartsWith("HerbSmoking_PlantSkog_Grown") && Vector3.Distance(p.transform.position, Player.transform.position) < 5f));
+        Assert.Single(UnityEngine.Object.FindObjectsOfType<Pickable>().Where(p => p.name.StartsWith("HerbSmoking_PlantSkog_Grown") && Vector3.Distance(p.transform.position, LocalPlayer.transform.position) < 5f));
         // Meadows soil: the sapling stays put past its grow time.
         Run(":goto 200 300", ":build cultivate", ":build HerbSmoking_PlantSkog", ":wait 6000");
-        Assert.Single(UnityEngine.Object.FindObjectsOfType<Plant>().Where(p => Vector3.Distance(p.transform.position, Player.transform.position) < 5f));
+        Assert.Single(UnityEngine.Object.FindObjectsOfType<Plant>().Where(p => Vector3.Distance(p.transform.position, LocalPlayer.transform.position) < 5f));
     }
 
     [Fact]
@@ -118,14 +118,14 @@ public class JobTests
     public void Pipe_LoadSmokeAndEject()
     {
         Reset();
-        Run("herb_give cured_black 2", "herb_give pipe", ":use HerbSmoking_CuredBlack", ":use HerbSmoking_WoodenPipe");
-        Assert.True(Player.GetWalk());
+        Run("herb_give cured_black 2", "herb_give pipe", ":use HerbSmoking_CuredBlack", ":use HerbSmoking_WoodenPipe", ":wait 0.1");
+        Assert.True(LocalPlayer.GetWalk());
         Run(":wait 5");
-        Assert.False(Player.GetWalk());
+        Assert.False(LocalPlayer.GetWalk());
         var pipe = Item("HerbSmoking_WoodenPipe");
         Assert.Equal(4, ValheimHerbSmoking.PipeRegistry.Uses(pipe));
         Assert.Equal(0.8f, pipe.GetDurabilityPercentage(), 3);
-        Assert.True(Player.GetSEMan().HaveStatusEffect("SkogSmoke".GetStableHashCode()));
+        Assert.True(LocalPlayer.GetSEMan().HaveStatusEffect("SkogSmoke".GetStableHashCode()));
         Run(":wait 3", ":use HerbSmoking_CuredBlack", ":inventory open", ":rightclick HerbSmoking_WoodenPipe shift");
         Assert.Equal(1, Count("HerbSmoking_CuredBlack"));
         Assert.Equal(0, ValheimHerbSmoking.PipeRegistry.Uses(pipe));
@@ -136,16 +136,16 @@ public class JobTests
     {
         Reset();
         Run(":hit poison 20");
-        float plain = Player.GetMaxHealth() - Player.GetHealth();
+        float plain = LocalPlayer.GetMaxHealth() - LocalPlayer.GetHealth();
         Reset();
         Smoke("cured_swamp");
         Run(":hit poison 20");
-        Assert.Equal(plain * 0.75f, Player.GetMaxHealth() - Player.GetHealth(), 2);
+        Assert.Equal(plain * 0.75f, LocalPlayer.GetMaxHealth() - LocalPlayer.GetHealth(), 2);
         Smoke("cured_mist");
-        Assert.False(Player.GetSEMan().HaveStatusEffect("MyrSmoke".GetStableHashCode()));
-        float before = Player.GetHealth();
+        Assert.False(LocalPlayer.GetSEMan().HaveStatusEffect("MyrSmoke".GetStableHashCode()));
+        float before = LocalPlayer.GetHealth();
         Run(":wait 10");
-        Assert.Equal(before + 2f, Player.GetHealth(), 2);
+        Assert.Equal(before + 2f, LocalPlayer.GetHealth(), 2);
     }
 
     internal static void Smoke(string herb)

@@ -31,7 +31,7 @@ internal static class World
         }
     }
 
-    internal static Player Player => Session.Player;
+    internal static Player LocalPlayer => Session.Player;
 
     /// <summary>Runs lines as typed into the start and returns what they printed.</summary>
     internal static string Run(params string[] lines)
@@ -47,16 +47,16 @@ internal static class World
     {
         var s = Session;
         Run(":config Development | Enable debug console commands | true", ":inventory close");
-        foreach (var item in Player.GetInventory().GetAllItems().ToList()) Player.UnequipItem(item);
-        Player.GetInventory().RemoveAll();
-        foreach (var effect in Player.GetSEMan().GetStatusEffects().ToList()) Player.GetSEMan().RemoveStatusEffect(effect.NameHash(), true);
-        Player.SetHealth(Player.GetMaxHealth());
+        foreach (var item in LocalPlayer.GetInventory().GetAllItems().ToList()) LocalPlayer.UnequipItem(item);
+        LocalPlayer.GetInventory().RemoveAll();
+        foreach (var effect in LocalPlayer.GetSEMan().GetStatusEffects().ToList()) LocalPlayer.GetSEMan().RemoveStatusEffect(effect.NameHash(), true);
+        LocalPlayer.SetHealth(LocalPlayer.GetMaxHealth());
         Run($":goto {x} {z}", ":wait 0.2");
     }
 
     internal static int Count(string prefab) =>
-        Player.GetInventory().GetAllItems().Where(i => i.m_dropPrefab?.name == prefab).Sum(i => i.m_stack);
+        LocalPlayer.GetInventory().GetAllItems().Where(i => i.m_dropPrefab?.name == prefab).Sum(i => i.m_stack);
 
     internal static ItemDrop.ItemData Item(string prefab) =>
-        Player.GetInventory().GetAllItems().First(i => i.m_dropPrefab?.name == prefab);
+        LocalPlayer.GetInventory().GetAllItems().First(i => i.m_dropPrefab?.name == prefab);
 }
