@@ -243,7 +243,6 @@ public static class Time
     public static float fixedDeltaTime { get; set; } = 0.02f;
     public static float timeScale { get; set; } = 1f;
     public static int frameCount { get; private set; }
-    public static float realtimeSinceStartup => unscaledTime;
 
     internal static void Advance(float dt)
     {
