@@ -64,10 +64,10 @@ public class JobTests
         Run(":use Cultivator", ":build cultivate", ":build HerbSmoking_PlantSkog");
         Assert.Equal(1, Count("HerbSmoking_SeedBlack"));
         Assert.Contains("Forced 1", Run("herb_grow 10"));
-        Assert.Single(UnityEngine.Object.FindObjectsOfType<Pickable>().Where(p => p.name.StartsWith("HerbSmoking_PlantSkog_Grown") && Vector3.Distance(p.transform.position, LocalPlayer.transform.position) < 5f));
+        Assert.Single(UnityEngine.Object.FindObjectsOfType<Pickable>(), p => p.name.StartsWith("HerbSmoking_PlantSkog_Grown") && Vector3.Distance(p.transform.position, LocalPlayer.transform.position) < 5f);
         // Meadows soil: the sapling stays put past its grow time.
         Run(":goto 200 300", ":build cultivate", ":build HerbSmoking_PlantSkog", ":wait 6000");
-        Assert.Single(UnityEngine.Object.FindObjectsOfType<Plant>().Where(p => Vector3.Distance(p.transform.position, LocalPlayer.transform.position) < 5f));
+        Assert.Single(UnityEngine.Object.FindObjectsOfType<Plant>(), p => Vector3.Distance(p.transform.position, LocalPlayer.transform.position) < 5f);
     }
 
     [Fact]
