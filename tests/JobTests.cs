@@ -47,6 +47,10 @@ public class JobTests
     {
         Reset(100f, 0f);
         Run("herb_spawn_bush myr", ":goto 100 3");
+        var bush = UnityEngine.Object.FindObjectsOfType<Pickable>().Single(p => p.name.StartsWith("HerbSmoking_PlantMyr_Grown") && Vector3.Distance(p.transform.position, LocalPlayer.transform.position) < 5f);
+        Assert.NotEmpty(ValheimHerbSmoking.BudAssets.FindBushBudMeshes(bush.gameObject));
+        Assert.Contains(bush.GetComponentsInChildren<Renderer>(true), r => r.sharedMaterial?.mainTexture?.name == "HerbFoliage_swamp_d");
+        Assert.NotEmpty(bush.GetComponentsInChildren<ValheimHerbSmoking.HerbMoteCloud>(true));
         Run(":pick");
         Assert.Equal(2, Count("HerbSmoking_RawSwamp"));
         Run(":pick");
@@ -89,7 +93,12 @@ public class JobTests
     public void Mortar_LoadGrindAndCollect()
     {
         Reset();
-        Run("herb_give mortar", "herb_give raw_black 2", ":use HerbSmoking_MortarAndPestle", ":inventory open", ":rightclick HerbSmoking_RawBlack");
+        Run("herb_give mortar", "herb_give raw_black 2", ":use HerbSmoking_MortarAndPestle", ":inventory open", ":drag HerbSmoking_RawBlack 111 237");
+        Assert.Contains("Slot: Skog Buds", Run(":tooltip HerbSmoking_MortarAndPestle"));
+        Run(":click 111 237");
+        Assert.Equal(2, Count("HerbSmoking_RawBlack"));
+        Assert.NotNull(LocalPlayer.transform.Find("AuthoredPestle"));
+        Run(":rightclick HerbSmoking_RawBlack");
         Assert.Equal(1, Count("HerbSmoking_RawBlack"));
         Assert.Contains("Slot: Skog Buds", Run(":tooltip HerbSmoking_MortarAndPestle"));
         Run(":inventory close", ":press attack");
@@ -120,6 +129,7 @@ public class JobTests
         Reset();
         Run("herb_give cured_black 2", "herb_give pipe", ":use HerbSmoking_CuredBlack", ":use HerbSmoking_WoodenPipe", ":wait 0.1");
         Assert.True(LocalPlayer.GetWalk());
+        Assert.NotNull(LocalPlayer.transform.Find("AuthoredPipe"));
         Run(":wait 5");
         Assert.False(LocalPlayer.GetWalk());
         var pipe = Item("HerbSmoking_WoodenPipe");
