@@ -176,6 +176,10 @@ public class JobTests
         Assert.Contains("Empty", pipe);
         Assert.DoesNotContain("Durability", pipe);
         Assert.DoesNotContain("handed", pipe);
+        string mortar = Run("herb_give mortar", ":tooltip HerbSmoking_MortarAndPestle");
+        Assert.Contains("Slot: Empty", mortar);
+        Assert.DoesNotContain("handed", mortar);
+        Assert.DoesNotContain("Damage", mortar);
     }
 
     [Fact]

@@ -49,7 +49,6 @@ public static class ValheimWorld
             meads.Add((Add(Item("MeadBase" + id, "Mead base: " + english, "Ferment it in a fermenter.", ItemType.Material, 10, 1f)), mead));
         }
         GameObject tankard = Add(Item("Tankard", "Tankard", "A wooden tankard.", ItemType.OneHandedWeapon, 1, 1f));
-        tankard.GetComponent<ItemDrop>().m_itemData.m_shared.m_damages.m_blunt = 2f;
         GameObject hoe = Add(Item("Hoe", "Hoe", "Levels and paves the ground.", ItemType.Tool, 1, 5f));
         Tool(hoe, "_HoePieceTable");
         GameObject cultivator = Add(Item("Cultivator", "Cultivator", "Cultivates the ground and plants seeds.", ItemType.Tool, 1, 5f));
