@@ -38,7 +38,6 @@ public class JobTests
         Assert.Equal("piece_workbench", pipe.m_craftingStation.name);
         Run(":config Recipes | Pipe resin cost | 7");
         Assert.Equal(7, pipe.m_resources.Single(r => r.m_resItem.name == "Resin").m_amount);
-        Run(":config Recipes | Pipe resin cost | 2");
         Assert.Equal("Skog Seeds", Localization.instance.Localize(ObjectDB.instance.GetItemPrefab("HerbSmoking_SeedBlack").GetComponent<ItemDrop>().m_itemData.m_shared.m_name));
     }
 
@@ -55,7 +54,9 @@ public class JobTests
         Assert.Equal(2, Count("HerbSmoking_RawSwamp"));
         Run(":pick");
         Assert.Equal(2, Count("HerbSmoking_RawSwamp"));
-        Run(":wait 21700", ":pick");
+        Run(":wait 21000", ":pick");
+        Assert.Equal(2, Count("HerbSmoking_RawSwamp"));
+        Run(":wait 700", ":pick");
         Assert.Equal(4, Count("HerbSmoking_RawSwamp"));
     }
 
@@ -86,7 +87,9 @@ public class JobTests
         Run(":config World | Wild plant chance | 0", ":goto 5500 0", ":wait 1");
         Assert.Contains("Mistlands 0", Run("herb_bush_count"));
         Assert.False(ZoneSystem.instance.m_vegetation.Single(v => v.m_prefab.name == "HerbSmoking_PlantMist_Wild").m_enable);
-        Run(":config World | Wild plant chance | 0.05");
+        // Zones seen while wild herbs were off are retrofitted once they are on.
+        Run(":config World | Wild plant chance | 1", "herb_retrofit", ":wait 2");
+        Assert.Matches(@"Mistlands [1-9]", Run("herb_bush_count"));
     }
 
     [Fact]
@@ -106,7 +109,11 @@ public class JobTests
         Assert.Contains("paused", Run(":key Escape"));
         Run(":inventory open");
         Assert.Contains("already been ground", Run(":rightclick HerbSmoking_MortarAndPestle shift"));
+        Assert.Contains("already been ground", Run(":click 111 237"));
+        Assert.Equal(1, Count("HerbSmoking_RawBlack"));
         Run(":inventory close", ":press attack");
+        Grind(40);
+        Assert.Equal(0, Count("HerbSmoking_CuredBlack"));
         Grind(200);
         Assert.Equal(2, Count("HerbSmoking_CuredBlack"));
         Assert.Equal(1, Count("HerbSmoking_SeedBlack"));
@@ -135,6 +142,7 @@ public class JobTests
         var pipe = Item("HerbSmoking_WoodenPipe");
         Assert.Equal(4, ValheimHerbSmoking.PipeRegistry.Uses(pipe));
         Assert.Equal(0.8f, pipe.GetDurabilityPercentage(), 3);
+        Assert.Contains("4/5 uses (80%)", Run(":tooltip HerbSmoking_WoodenPipe"));
         Assert.True(LocalPlayer.GetSEMan().HaveStatusEffect("SkogSmoke".GetStableHashCode()));
         Run(":wait 3", ":use HerbSmoking_CuredBlack", ":inventory open", ":rightclick HerbSmoking_WoodenPipe shift");
         Assert.Equal(1, Count("HerbSmoking_CuredBlack"));
@@ -169,9 +177,9 @@ public class JobTests
     public void Tooltips_EffectsFromSettingsAndNoCombatLines()
     {
         Reset();
-        Run("herb_give cured_swamp", "herb_give pipe", ":config Effects | Myr healing per tick | 6");
+        Run("herb_give cured_swamp", "herb_give cured_black", "herb_give pipe", ":config Effects | Myr healing per tick | 6");
         Assert.Contains("6 hp/tick", Run(":tooltip HerbSmoking_CuredSwamp"));
-        Run(":config Effects | Myr healing per tick | 4");
+        Assert.Contains("Movement speed: <color=orange>+5%", Run(":tooltip HerbSmoking_CuredBlack"));
         string pipe = Run(":tooltip HerbSmoking_WoodenPipe");
         Assert.Contains("Empty", pipe);
         Assert.DoesNotContain("Durability", pipe);
@@ -190,6 +198,8 @@ public class JobTests
         Assert.Contains("disabled", Run("herb_give pipe"));
         Assert.Contains("disabled", Run("herb_setup"));
         Assert.Contains("disabled", Run("herb_spawn_bush"));
+        Assert.Contains("disabled", Run("herb_grow"));
+        Assert.Contains("requires enabled debug commands", Run("herb_retrofit"));
         Assert.Contains("requires", Run("herb_test"));
         Assert.Equal(0, Count("HerbSmoking_WoodenPipe"));
         Run(":config Development | Enable debug console commands | true");

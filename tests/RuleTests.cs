@@ -33,6 +33,24 @@ public class RuleTests
         Assert.Null(MortarRegistry.Contents(Item("HerbSmoking_MortarAndPestle")));
     }
 
+    [Theory]
+    [InlineData(1.4f, 2, "Ground")]
+    [InlineData(1.8f, 1, "Ground")]
+    [InlineData(2f, 0, "ruined")]
+    public void Mortar_StrokeSpeedDecidesQualityAndOutput(float speed, int ground, string message)
+    {
+        Reset();
+        Run("herb_give mortar", "herb_give raw_black", ":use HerbSmoking_MortarAndPestle", ":inventory open", ":rightclick HerbSmoking_RawBlack", ":inventory close", ":press attack");
+        string output = "";
+        for (int i = 0; i < 400 && Item("HerbSmoking_MortarAndPestle").m_customData.ContainsKey(MortarRegistry.SlotKey); i++)
+        {
+            float angle = -Mathf.PI / 2f + i * 30f * speed / 106f;
+            output += Run(FormattableString.Invariant($":mouse {-Mathf.Sin(angle) * 30f * speed / 11f} {-Mathf.Cos(angle) * 30f * speed / 11f} 1"));
+        }
+        Assert.Contains(message, output);
+        Assert.Equal(ground, Count("HerbSmoking_CuredBlack"));
+    }
+
     [Fact]
     public void Mortar_ControlsLimitedWhileGrindingAndEmptyMortarRefuses()
     {
@@ -46,9 +64,13 @@ public class RuleTests
         Assert.True(MortarRegistry.BlocksMouseLook);
         Run(":press block");
         Assert.False(LocalPlayer.IsBlocking());
-        Run(":mouse 0 0 12", ":key Escape");
+        JobTests.Grind(5);
+        Run(":key Escape");
         Assert.False(LocalPlayer.GetWalk());
         Assert.False(MortarRegistry.BlocksMouseLook);
+        // A cancel keeps even a short start, so the bud stays locked in.
+        Run(":inventory open");
+        Assert.Contains("already been ground", Run(":rightclick HerbSmoking_MortarAndPestle shift"));
     }
 
     [Fact]
@@ -63,6 +85,7 @@ public class RuleTests
         item.m_customData[PipeRegistry.UsesKey] = "9";
         Assert.Equal(5, PipeRegistry.Uses(item));
         item.m_customData[PipeRegistry.UsesKey] = "-2";
+        Assert.Equal(0, PipeRegistry.Uses(item));
         Assert.Null(PipeRegistry.Charge(item));
         item.m_customData[PipeRegistry.UsesKey] = "x";
         Assert.Equal(0, PipeRegistry.Uses(item));
@@ -71,8 +94,14 @@ public class RuleTests
         Assert.Equal(0, PipeRegistry.Uses(item));
 
         Assert.Contains("No pipe needs refilling", Run("herb_give cured_mist 3", ":use HerbSmoking_CuredMist"));
-        Run("herb_give pipe", ":use HerbSmoking_CuredMist", ":use HerbSmoking_WoodenPipe", ":wait 7");
+        Run("herb_give pipe", ":use HerbSmoking_CuredMist");
         var pipe = Item("HerbSmoking_WoodenPipe");
+        // A full pipe, in the bag or in the hand, takes no more herb.
+        Assert.Contains("No pipe needs refilling", Run(":use HerbSmoking_CuredMist"));
+        LocalPlayer.EquipItem(pipe);
+        Assert.Contains("No pipe needs refilling", Run(":use HerbSmoking_CuredMist"));
+        Assert.Equal(2, Count("HerbSmoking_CuredMist"));
+        Run(":use HerbSmoking_WoodenPipe", ":wait 7");
         Assert.Equal(4, PipeRegistry.Uses(pipe));
         Run(":inventory open");
         Assert.Contains("Only a completely full pipe", Run(":rightclick HerbSmoking_WoodenPipe shift"));
@@ -121,19 +150,18 @@ public class RuleTests
         Assert.Equal(0f, active.HealingPerTick);
         Run(":wait 2");
         Assert.Equal(2f, 500f - active.GetRemaningTime(), 1);
-        Run(":config Effects | Skog duration seconds | 300", ":config Effects | Skog movement speed bonus | 0.05");
     }
 
     [Fact]
     public void Settings_RangesClampValues()
     {
         Reset();
-        Run(":config Recipes | Pipe resin cost | 0", ":config World | Wild plant chance | 3", ":config Effects | Myr duration seconds | 0", ":config Mortar | Seed quality threshold | 5");
+        Run(":config Recipes | Pipe resin cost | 0", ":config World | Wild plant chance | 3", ":config Effects | Myr duration seconds | 0", ":config Mortar | Seed quality threshold | 5", ":config Effects | Myr poison resistance | 3");
+        Assert.Equal(1f, Plugin.Settings.MyrPoisonResistance.Value);
         Assert.Equal(1, Plugin.Settings.PipeResinCost.Value);
         Assert.Equal(1f, Plugin.Settings.WildChance.Value);
         Assert.Equal(1f, Plugin.Settings.MyrDuration.Value);
         Assert.Equal(5f, Plugin.Settings.GrindingSeedQuality.Value);
-        Run(":config Recipes | Pipe resin cost | 2", ":config World | Wild plant chance | 0.05", ":config Effects | Myr duration seconds | 300", ":config Mortar | Seed quality threshold | 0.9");
     }
 
     [Fact]

@@ -42,10 +42,12 @@ internal static class World
         return string.Join("\n", Output);
     }
 
-    /// <summary>A clean slate for a test: debug commands on, empty inventory, no effects, full health, at home.</summary>
+    /// <summary>A clean slate for a test: default settings with debug commands on, empty inventory, no effects, full health.</summary>
     internal static void Reset(float x = 0f, float z = 0f)
     {
         var s = Session;
+        foreach (var field in typeof(ValheimHerbSmoking.Config).GetFields())
+            if (field.GetValue(ValheimHerbSmoking.Plugin.Settings) is BepInEx.Configuration.ConfigEntryBase entry) entry.BoxedValue = entry.DefaultValue;
         Run(":config Development | Enable debug console commands | true", ":inventory close");
         foreach (var item in LocalPlayer.GetInventory().GetAllItems().ToList()) LocalPlayer.UnequipItem(item);
         LocalPlayer.GetInventory().RemoveAll();
