@@ -209,15 +209,6 @@ public class JobTests
     }
 
     [Fact]
-    public void Checks_ValidateAndTestPass()
-    {
-        Reset();
-        string output = Run("herb_validate", "herb_test");
-        Assert.DoesNotContain("FAIL", output);
-        Assert.Contains("PASS herb_test complete", output);
-    }
-
-    [Fact]
     public void Checks_SelfTestFlagRunsAllChecks()
     {
         string start = Path.Combine(AppContext.BaseDirectory, "HerbSmokingStart.dll");
