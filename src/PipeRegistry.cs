@@ -33,7 +33,7 @@ internal static class PipeRegistry
     static void ChargeBar(ItemDrop.ItemData __instance, ref float __result) { if (__instance.m_dropPrefab?.name == "HerbSmoking_WoodenPipe") { __result = Uses(__instance) / (float)Capacity; } }
 
     static string GroundStrain(ItemDrop.ItemData item) => item.m_dropPrefab?.name switch { "HerbSmoking_CuredMist" => "MistSmoke", "HerbSmoking_CuredSwamp" => "MyrSmoke", "HerbSmoking_CuredBlack" => "SkogSmoke", _ => null };
-    static string StrainGroundItem(string strain) => strain switch { "SkogSmoke" => "HerbSmoking_CuredBlack", "MyrSmoke" => "HerbSmoking_CuredSwamp", "MistSmoke" => "HerbSmoking_CuredMist", _ => null };
+    internal static string StrainGroundItem(string strain) => strain switch { "SkogSmoke" => "HerbSmoking_CuredBlack", "MyrSmoke" => "HerbSmoking_CuredSwamp", "MistSmoke" => "HerbSmoking_CuredMist", _ => null };
 
     /// <summary>
     /// The herb is removed before the pipe is written, so a failed removal leaves the pipe

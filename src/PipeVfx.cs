@@ -21,7 +21,7 @@ internal static class PipeVfx
         GameObject holder = new(mouth ? "PipeMouthSmoke" : "PipeBowlSmoke");
         holder.transform.SetParent(parent, false);
         ParticleSystem smoke = holder.AddComponent<ParticleSystem>();
-        Color colour = HerbMoteCloud.ColorFor(StatusRegistry.GroundHerb(effectName));
+        Color colour = HerbMoteCloud.ColorFor(PipeRegistry.StrainGroundItem(effectName));
         ParticleSystem.MainModule main = smoke.main;
         main.loop = true;
         // Exhaled smoke is larger, slower to fade and drifts further than the bowl's wisps.

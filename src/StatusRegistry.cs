@@ -30,14 +30,6 @@ internal static class StatusRegistry
     internal static readonly string[] Names = { SkogSmoke, MyrSmoke, MistSmoke };
     internal static readonly string[] AllNames = Names.Append(Overdose).ToArray();
 
-    /// <summary>The ground herb that loads a strain; its icon and colour stand for the strain.</summary>
-    internal static string GroundHerb(string strain) => strain switch
-    {
-        MyrSmoke => ItemRegistry.CuredSwamp,
-        MistSmoke => ItemRegistry.CuredMist,
-        _ => ItemRegistry.CuredBlack
-    };
-
     private static string Token(string strain) => strain switch { MyrSmoke => "myr", MistSmoke => "mist", _ => "skog" };
 
     private static float Duration(string strain) => strain switch
@@ -63,7 +55,7 @@ internal static class StatusRegistry
             effect.name = strain;
             effect.m_name = "$herbsmoking_" + Token(strain) + "_effect";
             effect.m_tooltip = "$herbsmoking_" + Token(strain) + "_tooltip";
-            effect.m_icon = PrefabManager.Instance.GetPrefab(GroundHerb(strain))?.GetComponent<ItemDrop>()?.m_itemData.GetIcon();
+            effect.m_icon = PrefabManager.Instance.GetPrefab(PipeRegistry.StrainGroundItem(strain))?.GetComponent<ItemDrop>()?.m_itemData.GetIcon();
             effect.m_ttl = Duration(strain);
             ItemManager.Instance.AddStatusEffect(new CustomStatusEffect(effect, false));
         }

@@ -12,7 +12,6 @@ namespace ValheimHerbSmoking;
 internal static class VegetationRetrofit
 {
     private const string KeyPrefix = "herbsmoking_retrofit_";
-    private const float ZoneSize = 64f;
     /// <summary>Zones handled per frame by the console command.</summary>
     private const int ZonesPerFrame = 4;
 
@@ -97,7 +96,7 @@ internal static class VegetationRetrofit
             // The same world, zone and strain always give the same roll and spot.
             System.Random random = new(unchecked(seed * 486187739 + zone.x * 73856093 + zone.y * 19349663 + strain * 83492791));
             if (random.NextDouble() >= chance) continue;
-            Vector3 spot = centre + new Vector3(((float)random.NextDouble() - 0.5f) * ZoneSize * 0.9f, 0f, ((float)random.NextDouble() - 0.5f) * ZoneSize * 0.9f);
+            Vector3 spot = centre + new Vector3(((float)random.NextDouble() - 0.5f) * ZoneSystem.c_ZoneSize * 0.9f, 0f, ((float)random.NextDouble() - 0.5f) * ZoneSystem.c_ZoneSize * 0.9f);
             float yaw = (float)random.NextDouble() * 360f;
             if (Heightmap.FindBiome(spot) != entry.biome) continue;
             spot.y = ZoneSystem.instance.GetGroundHeight(spot);
