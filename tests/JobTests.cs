@@ -120,14 +120,19 @@ public class JobTests
         Assert.Contains("Slot: Empty", Run(":tooltip HerbSmoking_MortarAndPestle"));
     }
 
-    /// <summary>Circles the pestle: each move is tangent to the ring at the cursor's angle.</summary>
-    internal static void Grind(int moves)
+    /// <summary>
+    /// Circles the pestle until the bud is used up: each move is tangent to the ring at the
+    /// cursor's angle, 30 units long times speed. Returns what the moves printed.
+    /// </summary>
+    internal static string Grind(int moves, float speed = 1f)
     {
-        for (int i = 0; i < moves && Count("HerbSmoking_CuredBlack") == 0; i++)
+        string output = "";
+        for (int i = 0; i < moves && Item("HerbSmoking_MortarAndPestle").m_customData.ContainsKey(ValheimHerbSmoking.MortarRegistry.SlotKey); i++)
         {
-            float angle = -Mathf.PI / 2f + i * 30f / 106f;
-            Run(FormattableString.Invariant($":mouse {-Mathf.Sin(angle) * 30f / 11f} {-Mathf.Cos(angle) * 30f / 11f} 1"));
+            float angle = -Mathf.PI / 2f + i * 30f * speed / 106f;
+            output += Run(FormattableString.Invariant($":mouse {-Mathf.Sin(angle) * 30f * speed / 11f} {-Mathf.Cos(angle) * 30f * speed / 11f} 1"));
         }
+        return output;
     }
 
     [Fact]

@@ -41,13 +41,7 @@ public class RuleTests
     {
         Reset();
         Run("herb_give mortar", "herb_give raw_black", ":use HerbSmoking_MortarAndPestle", ":inventory open", ":rightclick HerbSmoking_RawBlack", ":inventory close", ":press attack");
-        string output = "";
-        for (int i = 0; i < 400 && Item("HerbSmoking_MortarAndPestle").m_customData.ContainsKey(MortarRegistry.SlotKey); i++)
-        {
-            float angle = -Mathf.PI / 2f + i * 30f * speed / 106f;
-            output += Run(FormattableString.Invariant($":mouse {-Mathf.Sin(angle) * 30f * speed / 11f} {-Mathf.Cos(angle) * 30f * speed / 11f} 1"));
-        }
-        Assert.Contains(message, output);
+        Assert.Contains(message, JobTests.Grind(400, speed));
         Assert.Equal(ground, Count("HerbSmoking_CuredBlack"));
     }
 
