@@ -62,14 +62,14 @@ public sealed class Session
             return true;
         }
         string[] word = line.Substring(1).Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        string arg = word.Length > 1 ? word[1] : "";
+        string arg = word.Length > 1 ? word[1] : "", rest = string.Join(' ', word.Skip(1));
         float Number(int index, float fallback) => word.Length > index ? float.Parse(word[index], CultureInfo.InvariantCulture) : fallback;
         ItemDrop.ItemData item;
         switch (word[0])
         {
             case "wait": Wait(Number(1, 1f)); return true;
             case "use":
-                if ((item = Item(arg)) != null) Player.UseItem(Player.GetInventory(), item, InventoryGui.IsVisible());
+                if ((item = Item(rest)) != null) Player.UseItem(Player.GetInventory(), item, InventoryGui.IsVisible());
                 break;
             case "inventory":
                 if (arg == "open") InventoryGui.instance.Show(); else InventoryGui.instance.Hide();
@@ -129,7 +129,7 @@ public sealed class Session
                 Say($"Health {before:0.##} -> {Player.GetHealth():0.##}");
                 break;
             case "tooltip":
-                if ((item = Item(arg)) != null) Say(item.GetTooltip());
+                if ((item = Item(rest)) != null) Say(item.GetTooltip());
                 break;
             case "inv":
                 foreach (var i in Player.GetInventory().GetAllItems())

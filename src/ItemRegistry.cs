@@ -180,7 +180,7 @@ internal static class ItemRegistry
             MortarAssets.Load();
             item.ItemDrop.m_itemData.m_shared.m_description = "$herbsmoking_mortar_desc";
             // The mortar is set up as a two-handed club so it has a held animation;
-            // RemoveCombatProperties then turns it into a Tool.
+            // RemoveCombatProperties keeps it two-handed and strips its combat values.
             item.ItemDrop.m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.TwoHandedWeapon;
             item.ItemDrop.m_itemData.m_shared.m_weight = 2.0f;
             item.ItemDrop.m_itemData.m_shared.m_animationState = ItemDrop.ItemData.AnimationState.TwoHandedClub;
