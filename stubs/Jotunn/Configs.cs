@@ -10,7 +10,6 @@ namespace Jotunn.Configs
     public class ConfigurationManagerAttributes
     {
         public bool IsAdminOnly { get; set; }
-        public bool? Browsable;
         public int? Order;
     }
 

@@ -107,7 +107,6 @@ namespace Jotunn.Entities
         public abstract string Help { get; }
         public virtual bool IsCheat => false;
         public abstract void Run(string[] args, Terminal context);
-        public virtual List<string> CommandOptionList() => null;
     }
 
     /// <summary>Translations of one mod, by language.</summary>

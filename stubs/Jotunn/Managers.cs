@@ -246,7 +246,6 @@ namespace Jotunn.Managers
             public int Width { get; set; } = 128;
             public int Height { get; set; } = 128;
             public float DistanceMultiplier { get; set; } = 1f;
-            public float FieldOfView { get; set; } = 0.5f;
             public float ParticleSimulationTime { get; set; } = 5f;
         }
     }

@@ -36,7 +36,6 @@ public class Renderer : Component
     public Material material { get { Material[] m = materials; return m.Length > 0 ? m[0] : null; } set => sharedMaterial = value; }
 
     public void SetPropertyBlock(MaterialPropertyBlock properties) { m_Block.Clear(); if (properties != null) foreach (var kv in properties.m_Values) m_Block.m_Values[kv.Key] = kv.Value; }
-    public void GetPropertyBlock(MaterialPropertyBlock properties) { properties.Clear(); foreach (var kv in m_Block.m_Values) properties.m_Values[kv.Key] = kv.Value; }
 
     /// <summary>World-space box around the mesh bounds.</summary>
     public Bounds bounds

@@ -23,7 +23,6 @@ public sealed class AudioClip : Object
     public float length => (float)m_Samples / m_Frequency;
     /// <summary>Copies from offsetSamples on, wrapping past the end as Unity does.</summary>
     public bool SetData(float[] data, int offsetSamples) { for (int i = 0; i < data.Length; i++) m_Data[(offsetSamples * m_Channels + i) % m_Data.Length] = data[i]; return true; }
-    public bool GetData(float[] data, int offsetSamples) { for (int i = 0; i < data.Length; i++) data[i] = m_Data[(offsetSamples * m_Channels + i) % m_Data.Length]; return true; }
 }
 
 /// <summary>Playing or not, with a play head that follows unscaled time; nothing is heard.</summary>
@@ -50,7 +49,6 @@ public sealed class AudioSource : Behaviour
         m_Time = 0f;
     }
     public void Stop() { m_Playing = false; m_Time = m_OneShot = 0f; }
-    public void PlayOneShot(AudioClip clip, float volumeScale = 1f) { if (clip && isActiveAndEnabled) m_OneShot = Math.Max(m_OneShot, clip.length); }
 
     void OnEnable() { if (playOnAwake && clip && !m_Playing) Play(); }
     void OnDisable() => Stop();
@@ -83,9 +81,9 @@ public sealed class ParticleSystemRenderer : Renderer
 public sealed class ParticleSystem : Component
 {
     float m_Duration = 5f, m_Radius = 1f, m_Angle = 25f;
-    bool m_Loop = true, m_PlayOnAwake = true, m_EmissionOn = true, m_ColorOn, m_SizeOn;
-    MinMaxCurve m_StartLifetime = 5f, m_StartSpeed = 5f, m_StartSize = 1f, m_StartRotation, m_RateOverTime = 10f, m_Size = 1f;
-    MinMaxGradient m_StartColor = Color.white, m_Color = Color.white;
+    bool m_Loop = true, m_PlayOnAwake = true, m_EmissionOn = true;
+    MinMaxCurve m_StartLifetime = 5f, m_StartSpeed = 5f, m_StartSize = 1f, m_StartRotation, m_RateOverTime = 10f;
+    MinMaxGradient m_StartColor = Color.white;
     ParticleSystemSimulationSpace m_Space;
     ParticleSystemShapeType m_ShapeType = ParticleSystemShapeType.Cone;
     int m_MaxParticles = 1000;
@@ -96,11 +94,8 @@ public sealed class ParticleSystem : Component
     public MainModule main => new(this);
     public EmissionModule emission => new(this);
     public ShapeModule shape => new(this);
-    public ColorOverLifetimeModule colorOverLifetime => new(this);
-    public SizeOverLifetimeModule sizeOverLifetime => new(this);
     public int particleCount => m_Particles.Count;
     public bool isPlaying => m_Playing && (m_Emitting || m_Particles.Count > 0);
-    public bool isEmitting => m_Playing && m_Emitting;
 
     IEnumerable<ParticleSystem> Systems(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
     public void Play(bool withChildren = true) { foreach (ParticleSystem s in Systems(withChildren)) s.m_Playing = s.m_Emitting = true; }
@@ -160,8 +155,6 @@ public sealed class ParticleSystem : Component
         public MinMaxCurve(float constant) : this() => m_ConstantMax = constant;
         public MinMaxCurve(float min, float max) : this() { m_ConstantMin = min; m_ConstantMax = max; m_Random = true; }
         public float constant { get => m_ConstantMax; set => m_ConstantMax = value; }
-        public float constantMin { get => m_ConstantMin; set => m_ConstantMin = value; }
-        public float constantMax { get => m_ConstantMax; set => m_ConstantMax = value; }
         public float Evaluate(float lerpFactor) => m_Random ? Mathf.Lerp(m_ConstantMin, m_ConstantMax, lerpFactor) : m_ConstantMax;
         public static implicit operator MinMaxCurve(float constant) => new(constant);
     }
@@ -175,8 +168,6 @@ public sealed class ParticleSystem : Component
         public MinMaxGradient(Color color) : this() => m_ColorMax = color;
         public MinMaxGradient(Color min, Color max) : this() { m_ColorMin = min; m_ColorMax = max; m_Random = true; }
         public Color color { get => m_ColorMax; set => m_ColorMax = value; }
-        public Color colorMin { get => m_ColorMin; set => m_ColorMin = value; }
-        public Color colorMax { get => m_ColorMax; set => m_ColorMax = value; }
         public Color Evaluate(float lerpFactor) => m_Random ? Color.Lerp(m_ColorMin, m_ColorMax, lerpFactor) : m_ColorMax;
         public static implicit operator MinMaxGradient(Color color) => new(color);
     }
@@ -191,7 +182,6 @@ public sealed class ParticleSystem : Component
         public MinMaxCurve startLifetime { get => s.m_StartLifetime; set => s.m_StartLifetime = value; }
         public MinMaxCurve startSpeed { get => s.m_StartSpeed; set => s.m_StartSpeed = value; }
         public MinMaxCurve startSize { get => s.m_StartSize; set => s.m_StartSize = value; }
-        public MinMaxCurve startRotation { get => s.m_StartRotation; set => s.m_StartRotation = value; }
         public MinMaxGradient startColor { get => s.m_StartColor; set => s.m_StartColor = value; }
         public ParticleSystemSimulationSpace simulationSpace { get => s.m_Space; set => s.m_Space = value; }
         public int maxParticles { get => s.m_MaxParticles; set => s.m_MaxParticles = value; }
@@ -212,21 +202,5 @@ public sealed class ParticleSystem : Component
         public ParticleSystemShapeType shapeType { get => s.m_ShapeType; set => s.m_ShapeType = value; }
         public float radius { get => s.m_Radius; set => s.m_Radius = value; }
         public float angle { get => s.m_Angle; set => s.m_Angle = value; }
-    }
-
-    public readonly struct ColorOverLifetimeModule
-    {
-        readonly ParticleSystem s;
-        internal ColorOverLifetimeModule(ParticleSystem system) => s = system;
-        public bool enabled { get => s.m_ColorOn; set => s.m_ColorOn = value; }
-        public MinMaxGradient color { get => s.m_Color; set => s.m_Color = value; }
-    }
-
-    public readonly struct SizeOverLifetimeModule
-    {
-        readonly ParticleSystem s;
-        internal SizeOverLifetimeModule(ParticleSystem system) => s = system;
-        public bool enabled { get => s.m_SizeOn; set => s.m_SizeOn = value; }
-        public MinMaxCurve size { get => s.m_Size; set => s.m_Size = value; }
     }
 }

@@ -51,7 +51,6 @@ public sealed class Texture2D : Texture
         (m_Width, m_Height, m_Format, m_MipChain, m_Pixels) = (width, height, format, hasMipMap, new Color[width * height]);
         return true;
     }
-    public bool Resize(int width, int height) => Reinitialize(width, height);
 
     Color[] Pixels => m_Readable ? m_Pixels : throw new UnityException($"Texture '{name}' is not readable, the texture memory can not be accessed from scripts.");
     public Color[] GetPixels() => (Color[])Pixels.Clone();
@@ -59,11 +58,6 @@ public sealed class Texture2D : Texture
     {
         if (colors == null || colors.Length < m_Pixels.Length) throw new ArgumentException("Array size must be at least width*height");
         Array.Copy(colors, Pixels, m_Pixels.Length);
-    }
-    public Color GetPixel(int x, int y)
-    {
-        int Wrap(int i, int n) => wrapMode == TextureWrapMode.Repeat ? ((i % n) + n) % n : Math.Clamp(i, 0, n - 1);
-        return Pixels[Wrap(y, m_Height) * m_Width + Wrap(x, m_Width)];
     }
     public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < m_Width && y < m_Height) Pixels[y * m_Width + x] = color; }
     public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { if (makeNoLongerReadable) m_Readable = false; }
@@ -140,7 +134,6 @@ public sealed class Mesh : Object
     /// <summary>Setting the triangles recalculates the bounds, as in Unity.</summary>
     public int[] triangles { get => Copy(m_Triangles); set { m_Triangles = Copy(value); RecalculateBounds(); } }
     public int vertexCount => m_Vertices.Length;
-    public int subMeshCount => 1;
     public Bounds bounds { get; set; }
 
     public void RecalculateBounds()
@@ -318,7 +311,6 @@ public class Material : Object
 
     public void EnableKeyword(string keyword) { if (!m_Keywords.Contains(keyword)) m_Keywords.Add(keyword); }
     public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
-    public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
     /// <summary>True for values set on this material and for the properties its shader declares.</summary>
     public bool HasProperty(string name) => m_Values.ContainsKey(name) || (m_Shader && m_Shader.m_Defaults.ContainsKey(name));
 
@@ -329,8 +321,6 @@ public class Material : Object
     public float GetFloat(string name) => Value(name) is float f ? f : 0f;
     public void SetInt(string name, int value) => SetFloat(name, value);
     public int GetInt(string name) => (int)GetFloat(name);
-    public void SetVector(string name, Vector4 value) => m_Values[name] = value;
-    public Vector4 GetVector(string name) => Value(name) switch { Vector4 v => v, Color c => new Vector4(c.r, c.g, c.b, c.a), _ => default };
     public void SetTexture(string name, Texture value) => m_Values[name] = value;
     public Texture GetTexture(string name) => Value(name) is Texture t && t ? t : null;
 }
@@ -339,7 +329,6 @@ public class Material : Object
 public sealed class MaterialPropertyBlock
 {
     internal readonly Dictionary<string, object> m_Values = new();
-    public bool isEmpty => m_Values.Count == 0;
     public void Clear() => m_Values.Clear();
     public void SetColor(string name, Color value) => m_Values[name] = value;
     public void SetFloat(string name, float value) => m_Values[name] = value;

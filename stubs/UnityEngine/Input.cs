@@ -28,14 +28,10 @@ public static class Input
 
     /// <summary>Screen pixels, origin bottom-left.</summary>
     public static Vector3 mousePosition { get; private set; }
-    public static bool anyKey => s_held.Count > 0;
     public static bool GetKey(KeyCode key) => s_held.Contains(key);
     public static bool GetKeyDown(KeyCode key) => s_held.Contains(key) && !s_previous.Contains(key);
     public static bool GetKeyUp(KeyCode key) => !s_held.Contains(key) && s_previous.Contains(key);
-    public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
     public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-    public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-    public static float GetAxis(string axisName) => GetAxisRaw(axisName);
     public static float GetAxisRaw(string axisName) => s_axes.TryGetValue(axisName, out float v) ? v : 0f;
 
     public static void SetKey(KeyCode key, bool held) { if (held) s_held.Add(key); else s_held.Remove(key); }
@@ -49,15 +45,9 @@ public static class Screen
 {
     public static int width { get; private set; } = 1920;
     public static int height { get; private set; } = 1080;
-    public static void SetResolution(int width, int height, bool fullscreen = false) => (Screen.width, Screen.height) = (width, height);
 }
 
 public enum CursorLockMode { None, Locked, Confined }
-public static class Cursor
-{
-    public static CursorLockMode lockState { get; set; }
-    public static bool visible { get; set; } = true;
-}
 
 public struct RaycastHit
 {

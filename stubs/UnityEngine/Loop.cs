@@ -2,7 +2,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
@@ -239,8 +238,6 @@ public static class Time
     public static float unscaledTime => (float)s_unscaled;
     public static float deltaTime { get; private set; }
     public static float unscaledDeltaTime { get; private set; }
-    /// <summary>A setting only: the stand-in runs FixedUpdate once per frame, with the frame's deltaTime.</summary>
-    public static float fixedDeltaTime { get; set; } = 0.02f;
     public static float timeScale { get; set; } = 1f;
     public static int frameCount { get; private set; }
 
@@ -264,13 +261,9 @@ public static class Debug
     static void Write(string prefix, object message) => System.Console.WriteLine(prefix + (message ?? "Null"));
 }
 
-public enum RuntimePlatform { OSXPlayer = 1, WindowsPlayer = 2, LinuxPlayer = 13 }
-
 public static class Application
 {
     public static bool isBatchMode => false;
     public static bool isPlaying => true;
-    public static RuntimePlatform platform => RuntimePlatform.WindowsPlayer;
     public static string version => "1.0";
-    public static string persistentDataPath => Path.Combine(Directory.GetCurrentDirectory(), "persistentData");
 }

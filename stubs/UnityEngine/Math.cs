@@ -35,7 +35,6 @@ public static class Mathf
     public static float SmoothStep(float from, float to, float t) { t = Clamp01(t); t = -2f * t * t * t + 3f * t * t; return to * t + from * (1f - t); }
     public static float MoveTowards(float current, float target, float maxDelta) => Math.Abs(target - current) <= maxDelta ? target : current + Sign(target - current) * maxDelta;
     public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0f, length);
-    public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), float.Epsilon * 8f);
     public static int NextPowerOfTwo(int value) { value--; value |= value >> 1; value |= value >> 2; value |= value >> 4; value |= value >> 8; value |= value >> 16; return value + 1; }
     /// <summary>Unity's ToString: each component with the format (default given) in the invariant culture.</summary>
     internal static string Format(string format, string fallback, params float[] values) => string.Join(", ", Array.ConvertAll(values, v => v.ToString(format ?? fallback, CultureInfo.InvariantCulture)));
@@ -237,10 +236,8 @@ public struct Color
     public static Color red => new(1f, 0f, 0f);
     public static Color green => new(0f, 1f, 0f);
     public static Color blue => new(0f, 0f, 1f);
-    public static Color yellow => new(1f, 0.921568632f, 0.0156862754f);
     public static Color white => new(1f, 1f, 1f);
     public static Color black => new(0f, 0f, 0f);
-    public static Color gray => new(0.5f, 0.5f, 0.5f);
     public static Color clear => new(0f, 0f, 0f, 0f);
     public static Color Lerp(Color a, Color b, float t) { t = Mathf.Clamp01(t); return new(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t); }
     public static Color operator +(Color a, Color b) => new(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a);
@@ -339,7 +336,6 @@ public static class Random
         s_state.s0 = s_state.s1; s_state.s1 = s_state.s2; s_state.s2 = s_state.s3;
         return s_state.s3 = s_state.s3 ^ (s_state.s3 >> 19) ^ t ^ (t >> 8);
     }
-    public static void InitState(int seed) => s_state = Seed(seed);
     public static State state { get => s_state; set => s_state = value; }
     /// <summary>In [0, 1], both ends included.</summary>
     public static float value => (Next() & 0x7FFFFFu) / 8388607f;

@@ -87,7 +87,6 @@ public sealed class GameObject : Object
     public int layer { get; set; }
     public string tag { get; set; } = "Untagged";
     public bool CompareTag(string tag) => this.tag == tag;
-    public bool activeSelf => m_activeSelf;
     public bool activeInHierarchy => m_activeSelf && (m_transform.m_parent is null || m_transform.m_parent.gameObject.activeInHierarchy);
     public void SetActive(bool value) { if (m_activeSelf != value) { m_activeSelf = value; EngineLoop.RefreshTree(this); } }
 
@@ -225,7 +224,6 @@ public class Transform : Component, IEnumerable
     public Vector3 localPosition { get => m_pos; set => m_pos = value; }
     public Quaternion localRotation { get => m_rot; set => m_rot = value; }
     public Vector3 localScale { get => m_scale; set => m_scale = value; }
-    public Vector3 localEulerAngles { get => m_rot.eulerAngles; set => m_rot = Quaternion.Euler(value); }
     public Vector3 position { get => m_parent is null ? m_pos : m_parent.TransformPoint(m_pos); set => m_pos = m_parent is null ? value : m_parent.InverseTransformPoint(value); }
     public Quaternion rotation { get => m_parent is null ? m_rot : m_parent.rotation * m_rot; set => m_rot = m_parent is null ? value : Quaternion.Inverse(m_parent.rotation) * value; }
     public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
@@ -245,7 +243,6 @@ public class Transform : Component, IEnumerable
 
     public Vector3 TransformPoint(Vector3 position) { Vector3 p = m_pos + m_rot * Vector3.Scale(m_scale, position); return m_parent is null ? p : m_parent.TransformPoint(p); }
     internal Vector3 TransformVector(Vector3 vector) { Vector3 v = m_rot * Vector3.Scale(m_scale, vector); return m_parent is null ? v : m_parent.TransformVector(v); }
-    public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
     public Vector3 InverseTransformPoint(Vector3 position)
     {
         Vector3 p = Quaternion.Inverse(m_rot) * ((m_parent is null ? position : m_parent.InverseTransformPoint(position)) - m_pos);
@@ -253,7 +250,6 @@ public class Transform : Component, IEnumerable
     }
     static float Div(float a, float b) => b == 0f ? 0f : a / b;
     public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { m_pos = localPosition; m_rot = localRotation; }
-    public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
 
     public Transform parent { get => m_parent; set => SetParent(value, true); }
     public void SetParent(Transform p) => SetParent(p, true);
@@ -278,8 +274,6 @@ public class Transform : Component, IEnumerable
         if (gameObject.activeInHierarchy != wasActive) EngineLoop.RefreshTree(gameObject);
     }
     public Transform root { get { Transform t = this; while (t.m_parent is not null) t = t.m_parent; return t; } }
-    public int childCount => m_children.Count;
-    public Transform GetChild(int index) => index >= 0 && index < m_children.Count ? m_children[index] : throw new UnityException("Transform child out of bounds");
     /// <summary>A direct child by name, or a "a/b/c" path one level per segment.</summary>
     public Transform Find(string n)
     {

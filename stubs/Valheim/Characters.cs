@@ -36,7 +36,6 @@ public class Character : MonoBehaviour
     public virtual float GetMaxHealth() => m_health;
     public void SetHealth(float health) => m_currentHealth = Mathf.Clamp(health, 0f, GetMaxHealth());
     public bool IsDead() => m_currentHealth <= 0f;
-    public bool IsPlayer() => this is Player;
 
     public void Heal(float hp, bool showText = true)
     {
@@ -111,7 +110,6 @@ public class Humanoid : Character
     }
 
     public Inventory GetInventory() => m_inventory;
-    public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem ?? m_leftItem;
 
     /// <summary>Uses an item: equipment is equipped or unequipped.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -303,8 +301,6 @@ public class Player : Humanoid
         if (regen > 0f) Heal(regen * multiplier);
     }
 
-    public List<Food> GetFoods() => m_foods;
-
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
     {
         if (this == m_localPlayer && MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg, amount, icon);
@@ -350,9 +346,6 @@ public class Player : Humanoid
 public class HitData
 {
     public DamageTypes m_damage;
-    public Vector3 m_point;
-    public Vector3 m_dir;
-    public float m_pushForce;
 
     public float GetTotalDamage() => m_damage.GetTotalDamage();
 
@@ -421,11 +414,6 @@ public class SEMan
         return true;
     }
 
-    public void RemoveAllStatusEffects(bool quiet = false)
-    {
-        foreach (StatusEffect se in m_statusEffects.ToArray()) RemoveStatusEffect(se, quiet);
-    }
-
     public StatusEffect GetStatusEffect(int nameHash) => m_statusEffects.Find(se => se != null && se.NameHash() == nameHash);
     public bool HaveStatusEffect(int nameHash) => GetStatusEffect(nameHash) != null;
     public List<StatusEffect> GetStatusEffects() => m_statusEffects;
@@ -473,9 +461,7 @@ public class StatusEffect : ScriptableObject
     public virtual bool IsDone() => m_ttl > 0f && m_time > m_ttl;
     public virtual bool CanAdd(Character character) => true;
     public void ResetTime() => m_time = 0f;
-    public float GetDuration() => m_time;
     public float GetRemaningTime() => m_ttl - m_time;
-    public virtual string GetTooltipString() => m_tooltip;
 
     public virtual void Stop(bool quiet = false)
     {

@@ -54,7 +54,6 @@ public class Terminal : MonoBehaviour
             commands[Command] = this;
         }
 
-        public List<string> GetTabOptions() => m_tabOptionsFetcher?.Invoke();
         public bool IsValid(Terminal context, bool skipAllowedCheck = false) => skipAllowedCheck || !IsCheat || m_cheat;
         public void RunAction(ConsoleEventArgs args) => m_action?.Invoke(args);
     }
@@ -116,14 +115,10 @@ public class Localization
         }
     }
 
-    public string GetSelectedLanguage() => "English";
-
     /// <summary>Adds a word; the key is the token without its '$'.</summary>
     public void AddWord(string key, string value) => m_translations[key] = value;
 
     public bool TryTranslate(string word, out string translated) => m_translations.TryGetValue(word.TrimStart('$'), out translated);
-
-    public string TranslateSingleId(string id) => TryTranslate(id, out string word) ? word : id;
 
     /// <summary>Replaces every known "$token"; unknown tokens are left as they are.</summary>
     public string Localize(string text) => string.IsNullOrEmpty(text) ? text

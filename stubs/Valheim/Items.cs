@@ -9,7 +9,6 @@ using UnityEngine;
 /// <summary>A world item (and, on a prefab, the item's definition).</summary>
 public class ItemDrop : MonoBehaviour
 {
-    public bool m_autoPickup = true;
     public ItemData m_itemData = new ItemData();
 
     private void Awake()
@@ -128,7 +127,6 @@ public class ItemDrop : MonoBehaviour
             public ItemType m_itemType = ItemType.Misc;
             public Sprite[] m_icons = new Sprite[0];
             public int m_maxStackSize = 1;
-            public int m_maxQuality = 1;
             public float m_weight = 1f;
             public PieceTable m_buildPieces;
             public AnimationState m_animationState = AnimationState.OneHanded;
@@ -151,9 +149,6 @@ public class ItemDrop : MonoBehaviour
             public float m_timedBlockBonus = 1.5f;
             public float m_blockAdrenaline;
             public float m_perfectBlockAdrenaline;
-            public float m_food;
-            public float m_foodStamina;
-            public float m_foodBurnTime;
             public float m_foodRegen;
         }
     }
@@ -176,10 +171,8 @@ public class Inventory
         m_height = h;
     }
 
-    public string GetName() => m_name;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public bool ContainsItem(ItemDrop.ItemData item) => item != null && m_inventory.Contains(item);
-    public ItemDrop.ItemData GetItem(string name) => m_inventory.Find(i => i.m_shared.m_name == name);
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.Find(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
 
@@ -397,9 +390,6 @@ public class ObjectDB : MonoBehaviour
     }
 
     public StatusEffect GetStatusEffect(int nameHash) => m_StatusEffects.Find(se => se != null && se.NameHash() == nameHash);
-
-    public Recipe GetRecipe(ItemDrop.ItemData item) =>
-        m_recipes.Find(r => r != null && r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
 }
 
 public class Recipe : ScriptableObject
@@ -408,15 +398,12 @@ public class Recipe : ScriptableObject
     public int m_amount = 1;
     public bool m_enabled = true;
     public CraftingStation m_craftingStation;
-    public CraftingStation m_repairStation;
-    public int m_minStationLevel = 1;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 }
 
 public class CraftingStation : MonoBehaviour
 {
     public string m_name = "";
-    public float m_rangeBuild = 10f;
 }
 
 /// <summary>A buildable piece and what it costs.</summary>
@@ -440,10 +427,7 @@ public class Piece : MonoBehaviour
         public ItemDrop m_resItem;
         public int m_amount = 1;
         public int m_amountPerLevel = 1;
-        public int m_extraAmountOnlyOneIngredient;
         public bool m_recover = true;
-
-        public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
     }
 }
 
@@ -451,8 +435,6 @@ public class Piece : MonoBehaviour
 public class PieceTable : MonoBehaviour
 {
     public List<GameObject> m_pieces = new List<GameObject>();
-    public bool m_useCategories = true;
-    public bool m_canRemovePieces = true;
 }
 
 /// <summary>Random extra drops.</summary>
@@ -494,7 +476,6 @@ public class DropTable
 public class Fermenter : MonoBehaviour
 {
     public string m_name = "Fermentation barrel";
-    public float m_fermentationDuration = 2400f;
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
 
     [Serializable]

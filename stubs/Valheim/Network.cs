@@ -36,8 +36,6 @@ public record struct Vector2i
 /// <summary>A world object's id (value equality).</summary>
 public readonly record struct ZDOID(long UserID, uint ID)
 {
-    public static readonly ZDOID None = default;
-    public bool IsNone() => this == None;
     public override string ToString() => UserID + ":" + ID;
 }
 
@@ -54,12 +52,7 @@ public class ZDO
     public ZDO(ZDOID uid, Vector3 position, int prefab) { m_uid = uid; m_position = position; m_prefab = prefab; }
 
     public int GetPrefab() => m_prefab;
-    public void SetPrefab(int prefab) => m_prefab = prefab;
-    public Vector3 GetPosition() => m_position;
-    public void SetPosition(Vector3 position) => m_position = position;
-    public long GetOwner() => m_owner;
     public void SetOwner(long owner) => m_owner = owner;
-    public bool HasOwner() => m_owner != 0L;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
     public bool IsValid() => !m_destroyed;
     internal void MarkDestroyed() => m_destroyed = true;
@@ -78,7 +71,6 @@ public class ZDO
     public float GetFloat(string name, float defaultValue = 0f) => Get(name, defaultValue);
     public bool GetBool(string name, bool defaultValue = false) => Get(name, defaultValue);
     public string GetString(string name, string defaultValue = "") => Get(name, defaultValue);
-    public Vector3 GetVec3(string name, Vector3 defaultValue) => Get(name, defaultValue);
 }
 
 /// <summary>The world's object store (the host's copy holds every saved object).</summary>
@@ -109,8 +101,6 @@ public class ZDOMan
         zdo.MarkDestroyed();
         m_objectsByID.Remove(zdo.m_uid);
     }
-
-    public int NrOfObjects() => m_objectsByID.Count;
 }
 
 /// <summary>The network session: a server with no peers whose clock follows the engine's Time.</summary>
@@ -128,18 +118,14 @@ public class ZNet : MonoBehaviour
     private void OnDestroy() { if (instance == this) instance = null; }
 
     public bool IsServer() => true;
-    public bool IsDedicated() => false;
     public int GetPeerConnections() => 0;
-    public bool LocalPlayerIsAdminOrHost() => true;
     public int GetWorldSeed() => 12345;
     public DateTime GetTime() => s_worldStart.AddTicks((long)(Time.timeAsDouble * TimeSpan.TicksPerSecond));
-    public double GetTimeSeconds() => Time.timeAsDouble;
 }
 
 /// <summary>Ties a scene object to its ZDO. Objects kept under an inactive container never Awake and get none.</summary>
 public class ZNetView : MonoBehaviour
 {
-    public bool m_persistent = true;
     private ZDO m_zdo;
 
     private void Awake()
@@ -159,7 +145,6 @@ public class ZNetView : MonoBehaviour
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
-    public void ClaimOwnership() { if (IsValid()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
     public void ResetZDO() => m_zdo = null;
     public void Destroy() => ZNetScene.instance.Destroy(gameObject);
 }
@@ -234,15 +219,11 @@ public class ZPackage
     public void Write(Vector2i v) { m_writer.Write(v.x); m_writer.Write(v.y); }
 
     public int ReadInt() => m_reader.ReadInt32();
-    public uint ReadUInt() => m_reader.ReadUInt32();
     public long ReadLong() => m_reader.ReadInt64();
     public float ReadSingle() => m_reader.ReadSingle();
     public double ReadDouble() => m_reader.ReadDouble();
     public bool ReadBool() => m_reader.ReadBoolean();
     public string ReadString() => m_reader.ReadString();
-    public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
-    public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
-    public Quaternion ReadQuaternion() => new Quaternion(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
     public Vector2i ReadVector2i() => new Vector2i(ReadInt(), ReadInt());
 
     public byte[] GetArray() { m_writer.Flush(); return m_stream.ToArray(); }

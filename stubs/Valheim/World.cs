@@ -33,7 +33,7 @@ public class ZoneSystem : MonoBehaviour
         public bool m_enable = true;
         public float m_min;
         public float m_max = 10f;
-        public float m_scaleMin = 1f, m_scaleMax = 1f;
+        public float m_scaleMax = 1f;
         public Heightmap.Biome m_biome;
         public float m_minAltitude = -1000f, m_maxAltitude = 1000f;
         public float m_minTilt, m_maxTilt = 90f;
@@ -62,8 +62,6 @@ public class ZoneSystem : MonoBehaviour
 
     public void SetGlobalKey(string name) => m_globalKeys.Add(name.ToLowerInvariant());
     public bool GetGlobalKey(string name) => m_globalKeys.Contains(name.ToLowerInvariant());
-    public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name.ToLowerInvariant());
-    public List<string> GetGlobalKeys() => new List<string>(m_globalKeys);
 
     private void Update()
     {
@@ -127,8 +125,6 @@ public class Heightmap : MonoBehaviour
     public static Heightmap FindHeightmap(Vector3 point) =>
         s_heightmaps.TryGetValue(ZoneSystem.GetZone(point), out Heightmap heightmap) && heightmap != null ? heightmap : null;
 
-    public Biome GetBiome(Vector3 point) => FindBiome(point);
-
     public bool IsCultivated(Vector3 point)
     {
         foreach (Vector3 c in m_cultivated)
@@ -191,11 +187,6 @@ public class Pickable : MonoBehaviour
         m_nview = GetComponent<ZNetView>();
         if (m_nview != null && m_nview.GetZDO() != null) SetPicked(m_nview.GetZDO().GetBool("picked"));
     }
-
-    public string GetHoverName() => !string.IsNullOrEmpty(m_overrideName) ? m_overrideName
-        : m_itemPrefab != null ? m_itemPrefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name : name;
-
-    public bool CanBePicked() => !m_picked && m_itemPrefab != null;
 
     public bool Interact(Humanoid character, bool repeat, bool alt)
     {
@@ -266,7 +257,6 @@ public class Plant : MonoBehaviour
     public float m_growTime = 10f;
     public float m_growTimeMax = 2000f;
     public GameObject[] m_grownPrefabs = new GameObject[0];
-    public float m_growRadius = 1f;
     public bool m_needCultivatedGround;
     public bool m_destroyIfCantGrow;
     public Heightmap.Biome m_biome;
@@ -281,8 +271,6 @@ public class Plant : MonoBehaviour
         if (m_nview.GetZDO().GetLong("plantTime") == 0L) m_nview.GetZDO().Set("plantTime", ZNet.instance.GetTime().Ticks);
         m_updateTime = Time.time + 10f;
     }
-
-    public Status GetStatus() => m_status;
 
     private void Update()
     {
