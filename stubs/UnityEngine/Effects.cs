@@ -29,7 +29,7 @@ public sealed class AudioClip : Object
 public sealed class AudioSource : Behaviour
 {
     [NonSerialized] bool m_Playing;
-    [NonSerialized] float m_Time, m_OneShot;
+    [NonSerialized] float m_Time;
     float m_Volume = 1f;
     public AudioClip clip { get; set; }
     public bool loop { get; set; }
@@ -39,7 +39,7 @@ public sealed class AudioSource : Behaviour
     public bool playOnAwake { get; set; } = true;
     public float minDistance { get; set; } = 1f;
     public float maxDistance { get; set; } = 500f;
-    public bool isPlaying => m_Playing || m_OneShot > 0f;
+    public bool isPlaying => m_Playing;
     public float time { get => m_Time; set => m_Time = value; }
 
     public void Play()
@@ -48,14 +48,13 @@ public sealed class AudioSource : Behaviour
         m_Playing = clip;
         m_Time = 0f;
     }
-    public void Stop() { m_Playing = false; m_Time = m_OneShot = 0f; }
+    public void Stop() { m_Playing = false; m_Time = 0f; }
 
     void OnEnable() { if (playOnAwake && clip && !m_Playing) Play(); }
     void OnDisable() => Stop();
     void Update()
     {
         float dt = Time.unscaledDeltaTime * Math.Abs(pitch), length = clip ? clip.length : 0f;
-        m_OneShot = Math.Max(0f, m_OneShot - Time.unscaledDeltaTime);
         if (!m_Playing || (m_Time += dt) < length) return;
         if (loop && length > 0f) m_Time %= length;
         else Stop();
