@@ -14,7 +14,7 @@ internal static class BudAssets
     private static Material darkForest;
     private static Material swamp;
     private static Material mistlands;
-    private static bool Ready => mesh != null;
+    private static bool Ready => mesh != null && mistlands != null;
 
     private static byte[] Resource(string name)
     {

@@ -38,7 +38,8 @@ internal sealed class HerbMoteCloud : MonoBehaviour
     private float radiusMax;
     private float sizeMin;
     private float sizeMax;
-    private Vector3 localAnchor;
+    /// <summary>Serialized with the tint, so a copied or instantiated bud keeps its anchor.</summary>
+    [SerializeField] private Vector3 localAnchor;
     /// <summary>
     /// Lower bound of the spawn shell, so no mote starts exactly on the bud centre.
     /// </summary>

@@ -30,7 +30,7 @@ internal sealed class PipePerformance : MonoBehaviour
     /// used again.
     /// </summary>
     private const float HeadBlendOutDuration = .55f, HeadPoseEnd = 273f / 60f, ReuseDelay = 402f / 60f;
-    private const string TwoHandKey = "herbsmoking.performance.twohand";
+    private const string TwoHandKey = "herbsmoking.performance.twohand", StrainKey = "herbsmoking.performance.strain";
     private bool twoHanded;
     private static readonly FieldInfo LookDirection=AccessTools.Field(typeof(CharacterAnimEvent),"m_headLookDir"),RightItem=AccessTools.Field(typeof(VisEquipment),"m_rightItemInstance"),LeftItem=AccessTools.Field(typeof(VisEquipment),"m_leftItemInstance");
     internal static bool TraceEnabled;
@@ -129,9 +129,10 @@ internal sealed class PipePerformance : MonoBehaviour
         if(!EnsureRig()) { player.Message(MessageHud.MessageType.Center,"Pipe animation cannot find the player skeleton."); return; }
         sourceItem=item;
         effectName=strain;
-        // Two-handed mode is written before the start stamp, so clients that react to the stamp
-        // already read the matching left-arm setting.
+        // Two-handed mode and the strain are written before the start stamp, so clients that react
+        // to the stamp already read the matching left-arm setting and smoke.
         view.GetZDO().Set(TwoHandKey,UsesAuthoredLeftArm(player.LeftItem)||UsesAuthoredLeftArm(player.RightItem));
+        view.GetZDO().Set(StrainKey,strain);
         // A non-zero stamp is the single signal that starts the performance on every client.
         view.GetZDO().Set(StartKey,ZNet.instance.GetTime().Ticks);
     }
@@ -157,6 +158,7 @@ internal sealed class PipePerformance : MonoBehaviour
         // already lit, and past InhaleEnd the crackle is not played.
         activeStart=stamp; ignited=elapsed>=5f/6f; committed=false; inhaleCracklePlayed=elapsed>=InhaleEnd;
         twoHanded=view.GetZDO().GetBool(TwoHandKey);
+        effectName=view.GetZDO().GetString(StrainKey);
         pipe=PipeAssets.Create(transform);
         PipeAssets.SetCharge(pipe,true,ignited,1);
         var lightObject=new GameObject("PipeEmberLight");lightObject.transform.SetParent(pipe.transform,false);

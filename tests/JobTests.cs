@@ -39,6 +39,11 @@ public class JobTests
         Run(":config Recipes | Pipe resin cost | 7");
         Assert.Equal(7, pipe.m_resources.Single(r => r.m_resItem.name == "Resin").m_amount);
         Assert.Equal("Skog Seeds", Localization.instance.Localize(ObjectDB.instance.GetItemPrefab("HerbSmoking_SeedBlack").GetComponent<ItemDrop>().m_itemData.m_shared.m_name));
+        // A dropped ground herb's motes stay on the herb, not at the attach point.
+        Vector3 anchor = ObjectDB.instance.GetItemPrefab("HerbSmoking_CuredBlack").GetComponentInChildren<ValheimHerbSmoking.HerbMoteCloud>(true).transform.localPosition;
+        Run(":config Visuals | Bud particle camera offset | 0", "herb_give ground_black", ":inventory open", ":drag HerbSmoking_CuredBlack 1900 1000", ":inventory close", ":wait 0.5");
+        Transform cloud = UnityEngine.Object.FindObjectsOfType<ValheimHerbSmoking.HerbMoteCloud>().Single(c => c.GetComponentInParent<ItemDrop>()?.name.StartsWith("HerbSmoking_CuredBlack") == true).transform;
+        Assert.InRange(Vector3.Distance(cloud.position, cloud.parent.TransformPoint(anchor)), 0f, 0.001f);
     }
 
     [Fact]
