@@ -131,10 +131,10 @@ namespace ValheimHerbSmoking
       Vector3 anchor = mesh!.bounds.center;
       anchor *= 1.5f;
 
-      GameObject flyingCloud = new("GroundHerbEffects");
-      flyingCloud.transform.SetParent(attach, false);
-      flyingCloud.transform.localPosition = anchor;
-      flyingCloud.AddComponent<HerbMoteCloud>().Configure(itemName);
+      GameObject motes = new("GroundHerbEffects");
+      motes.transform.SetParent(attach, false);
+      motes.transform.localPosition = anchor;
+      motes.AddComponent<HerbMoteCloud>().Configure(itemName);
     }
     /// <summary>
     /// Minimal OBJ reader that handles v, vn, vt and f lines and ignores everything else.

@@ -138,15 +138,15 @@ namespace ValheimHerbSmoking
       return result;
     }
 
-    internal static void EnhanceBushEffects(GameObject wild, string rawItemName, bool enlargeWildBush)
+    internal static void EnhanceBushEffects(GameObject bush, string rawItemName, bool enlargeWildBush)
     {
-      Plugin.Log.LogInfo("Creating discovery motes for " + wild.name + " (" + rawItemName + ").");
+      Plugin.Log.LogInfo("Creating discovery motes for " + bush.name + " (" + rawItemName + ").");
       // The scale multiplies the current value, so each repeated call grows the bush by another 12
       // percent.
-      if (enlargeWildBush) wild.transform.localScale *= 1.12f;
+      if (enlargeWildBush) bush.transform.localScale *= 1.12f;
 
       // Remove any previous compositor so reloading never accumulates hidden emitters.
-      Transform? visual = FindHarvestVisual(wild)?.transform;
+      Transform? visual = FindHarvestVisual(bush)?.transform;
       if (visual != null)
         foreach (Transform transform in visual.GetComponentsInChildren<Transform>(true).Where(transform => transform != visual.transform && (transform.name == "HerbDiscoveryMotes" || transform.name == "BudLocalMotes")).OrderByDescending(transform => HierarchyDepth(transform)).ToArray())
           if (transform) UnityEngine.Object.DestroyImmediate(transform.gameObject);
@@ -156,7 +156,7 @@ namespace ValheimHerbSmoking
       // Emitters are added only when a Berrys child exists, which keeps them tied to the same
       // visual that the clean-up above searches.
       if (visual != null)
-      foreach (MeshFilter bud in BudAssets.FindBushBudMeshes(wild))
+      foreach (MeshFilter bud in BudAssets.FindBushBudMeshes(bush))
       {
         Bounds bounds = bud.sharedMesh.bounds;
         GameObject local = new("BudLocalMotes");
@@ -167,7 +167,7 @@ namespace ValheimHerbSmoking
       }
       // The lifetime and count figures are fixed text in this log line, not values read from
       // HerbMoteCloud.
-      Plugin.Log.LogInfo($"Discovery motes ready for {wild.name}: animated transform cloud, color={discoveryColor}, lifetime=5.3125-8.125s, global count=0, particles per bud=6.25 average, local bud emitters={emitters}.");
+      Plugin.Log.LogInfo($"Discovery motes ready for {bush.name}: animated transform cloud, color={discoveryColor}, lifetime=5.3125-8.125s, global count=0, particles per bud=6.25 average, local bud emitters={emitters}.");
     }
 
     private static int HierarchyDepth(Transform transform)

@@ -507,12 +507,12 @@ namespace ValheimHerbSmoking
                     for (int x = 0; x < size; x++)
                     {
                         float distance = Vector2.Distance(new Vector2(x, y), new Vector2(center, center));
-                        float thumbFace = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(
+                        float ringBand = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(
                             90.5f, 93.5f, distance));
                         float outside = 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(
                             110.5f, 113.5f, distance));
                         Color color = Color.Lerp(new Color(0.08f, 0.07f, 0.055f, 0.58f),
-                            new Color(0.82f, 0.7f, 0.45f, 0.9f), thumbFace);
+                            new Color(0.82f, 0.7f, 0.45f, 0.9f), ringBand);
                         color.a *= outside;
                         ringColors[y * size + x] = color;
                     }
@@ -674,16 +674,16 @@ namespace ValheimHerbSmoking
             // Update has refreshed it.
             mortar = MortarRegistry.IsMortar(player.RightItem) ? player.RightItem :
                 (MortarRegistry.IsMortar(player.LeftItem) ? player.LeftItem : null);
-            string poseName = item.m_dropPrefab?.name;
+            string prefabName = item.m_dropPrefab?.name;
             if (!InventoryGui.IsVisible() || mortar == null || MortarRegistry.Contents(mortar) != null ||
-                poseName == null || MortarRegistry.RawToGround(poseName) == null)
+                prefabName == null || MortarRegistry.RawToGround(prefabName) == null)
                 return false;
             if (!player.GetInventory().ContainsItem(item) || !player.GetInventory().RemoveOneItem(item))
                 return false;
-            mortar.m_customData["herbsmoking.mortar.slot.v1"] = poseName;
+            mortar.m_customData["herbsmoking.mortar.slot.v1"] = prefabName;
             ClearAttemptState();
             player.GetInventory().m_onChanged?.Invoke();
-            player.Message(MessageHud.MessageType.Center, MortarRegistry.DisplayName(poseName) + " loaded into the mortar.");
+            player.Message(MessageHud.MessageType.Center, MortarRegistry.DisplayName(prefabName) + " loaded into the mortar.");
             return true;
         }
 

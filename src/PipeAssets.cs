@@ -33,7 +33,7 @@ namespace ValheimHerbSmoking
     int vertexCount=r.ReadInt32(),faceCount=r.ReadInt32();
     Vector3[] vertices=new Vector3[vertexCount];
     for(int i=0;i<vertexCount;i++) vertices[i]=Point(r);
-    int[][] faces=new int[faceCount][]; Vector2[][] uv=new Vector2[faceCount][]; Vector3[] point=new Vector3[vertexCount];
+    int[][] faces=new int[faceCount][]; Vector2[][] uv=new Vector2[faceCount][]; Vector3[] smooth=new Vector3[vertexCount];
     for(int i=0;i<faceCount;i++)
      {
       faces[i]=new[]{r.ReadInt32(),r.ReadInt32(),r.ReadInt32()};
@@ -43,7 +43,7 @@ namespace ValheimHerbSmoking
       int[] face=faces[i]; Vector3 faceNormal=Vector3.Cross(vertices[face[2]]-vertices[face[0]],vertices[face[1]]-vertices[face[0]]).normalized;
       // Unnormalized face normals are summed per source vertex, so every face that shares a vertex
       // counts equally in its smooth normal.
-      foreach(int item in face) point[item]+=faceNormal;
+      foreach(int item in face) smooth[item]+=faceNormal;
      }
     Vector3[] p=new Vector3[faceCount*3],n=new Vector3[faceCount*3]; Vector2[] u=new Vector2[faceCount*3]; int[] indices=new int[faceCount*3];
     // Swaps the second and third corner of each triangle to flip its winding for Unity; the uv
@@ -56,7 +56,7 @@ namespace ValheimHerbSmoking
         // Every corner gets its own slot (three per face, indices 0..n-1), so uvs can differ per
         // face while the normals still come from the shared vertex.
         int slot=f*3+i,vertex=faces[f][order[i]];
-        p[slot]=vertices[vertex]; n[slot]=point[vertex].normalized; u[slot]=uv[f][order[i]]; indices[slot]=slot;
+        p[slot]=vertices[vertex]; n[slot]=smooth[vertex].normalized; u[slot]=uv[f][order[i]]; indices[slot]=slot;
        }
      }
     Mesh=new Mesh{name="Authored wooden pipe",vertices=p,normals=n,uv=u,triangles=indices};

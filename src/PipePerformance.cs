@@ -250,7 +250,7 @@ internal sealed class PipePerformance : MonoBehaviour
                 float boneEnd=headRegion?HeadPoseEnd:PoseEnd;
                 // Left-arm bones hold the first authored frame throughout instead of following the
                 // curve.
-                var sparseLeft=PipeAssets.Sample(i,left?0:elapsed);
+                var sampled=PipeAssets.Sample(i,left?0:elapsed);
                 Vector3 parentScale=bones[i].parent.lossyScale,rigScale=transform.lossyScale;
                 // This converts the authored offset from rig scale into the parent's local scale,
                 // so scaled rigs keep the authored positions.
@@ -262,14 +262,14 @@ internal sealed class PipePerformance : MonoBehaviour
                 // s gives (4.45 − 4.225) / 0.45 = 0.5 before smoothing.
                 float unblend=elapsed<=AuthoredDuration?1:elapsed>=boneEnd?0:Mathf.SmoothStep(0,1,(boneEnd-elapsed)/blendOutDuration);
                 float blend=ramp*unblend;
-                var animatedPosition=Vector3.Scale(sparseLeft.P,scale);
-                var animatedRotation=sparseLeft.Q;
+                var animatedPosition=Vector3.Scale(sampled.P,scale);
+                var animatedRotation=sampled.Q;
                 if(name.StartsWith("Spine",StringComparison.Ordinal))
                 {
                     // Preserve the live upright chest and add only the authored sparse curve delta.
                     var firstFrame=PipeAssets.Sample(i,0);
-                    animatedPosition=savedPose[i].P+Vector3.Scale(sparseLeft.P-firstFrame.P,scale);
-                    animatedRotation=savedPose[i].Q*(Quaternion.Inverse(firstFrame.Q)*sparseLeft.Q);
+                    animatedPosition=savedPose[i].P+Vector3.Scale(sampled.P-firstFrame.P,scale);
+                    animatedRotation=savedPose[i].Q*(Quaternion.Inverse(firstFrame.Q)*sampled.Q);
                 }
                 bones[i].localPosition=Vector3.Lerp(savedPose[i].P,animatedPosition,blend);
                 // After the authored clip ends, rotation blends from the captured world rotation.

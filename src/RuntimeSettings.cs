@@ -34,7 +34,7 @@ namespace ValheimHerbSmoking
         {
             if (ObjectDB.instance == null)
                 return;
-            var cosmetic = Plugin.Settings;
+            var settings = Plugin.Settings;
             foreach (Recipe recipe in ObjectDB.instance.m_recipes)
             {
                 if (recipe?.m_item == null)
@@ -49,9 +49,9 @@ namespace ValheimHerbSmoking
                     if (item == "HerbSmoking_WoodenPipe")
                         requirement.m_amount = requirement.m_resItem.name switch
                         {
-                            "FineWood" => cosmetic.PipeFineWoodCost.Value,
-                            "SurtlingCore" => cosmetic.PipeSurtlingCoreCost.Value,
-                            _ => cosmetic.PipeResinCost.Value
+                            "FineWood" => settings.PipeFineWoodCost.Value,
+                            "SurtlingCore" => settings.PipeSurtlingCoreCost.Value,
+                            _ => settings.PipeResinCost.Value
                         };
                 }
             }

@@ -49,8 +49,8 @@ internal sealed class RuntimeTests : ConsoleCommand {
                 var grow = ZNetScene.instance.GetPrefab(entry.plant);
                 var plant = grow.GetComponent<Plant>(); var piece = grow.GetComponent<Piece>();
                 Check(plant.m_biome == entry.biome && plant.m_needCultivatedGround, $"Cultivation biome/ground: {entry.plant}");
-                var stateIcon = db.GetItemPrefab(entry.seed).GetComponent<ItemDrop>().m_itemData.GetIcon();
-                Check(piece.m_icon != null && piece.m_icon != stateIcon, $"Cultivator uses a dedicated strain bush icon: {entry.plant}");
+                var seedIcon = db.GetItemPrefab(entry.seed).GetComponent<ItemDrop>().m_itemData.GetIcon();
+                Check(piece.m_icon != null && piece.m_icon != seedIcon, $"Cultivator uses a dedicated strain bush icon: {entry.plant}");
                 Check(plant.m_growTime > 0f && plant.m_growTimeMax >= plant.m_growTime && !plant.m_destroyIfCantGrow, $"Cultivation growth timing and safe wrong-biome behavior: {entry.plant}");
                 Check(plant.m_grownPrefabs.Length == 1 && plant.m_grownPrefabs[0].GetComponent<Pickable>().m_itemPrefab.name == entry.raw, $"Crop output: {entry.plant}");
                 var requirements = piece.m_resources; Check(requirements.Length == 1 && requirements[0].m_resItem.name == entry.seed && requirements[0].m_amount == 1, $"Cultivator seed cost: {entry.plant}");
