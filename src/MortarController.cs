@@ -353,7 +353,7 @@ namespace ValheimHerbSmoking
 
             // The bud is consumed and the attempt state cleared only once the ground output has
             // been added.
-            mortar.m_customData.Remove("herbsmoking.mortar.slot.v1");
+            mortar.m_customData.Remove(MortarRegistry.SlotKey);
             ClearAttemptState();
             bool gotSeed = false;
             if (rolledSeed)
@@ -429,9 +429,9 @@ namespace ValheimHerbSmoking
         {
             if (mortar == null)
                 return;
-            accumulated = ReadFloat(mortar, "herbsmoking.mortar.progress.v3");
-            qualityPoints = ReadFloat(mortar, "herbsmoking.mortar.quality_points.v3");
-            qualityPossible = ReadFloat(mortar, "herbsmoking.mortar.quality_possible.v3");
+            accumulated = ReadFloat(mortar, MortarRegistry.ProgressKey);
+            qualityPoints = ReadFloat(mortar, MortarRegistry.QualityPointsKey);
+            qualityPossible = ReadFloat(mortar, MortarRegistry.QualityPossibleKey);
         }
 
         /// <summary>
@@ -444,9 +444,9 @@ namespace ValheimHerbSmoking
                 return;
             // "R" with the invariant culture round-trips the float exactly, whatever the player's
             // locale.
-            mortar.m_customData["herbsmoking.mortar.progress.v3"] = accumulated.ToString("R", CultureInfo.InvariantCulture);
-            mortar.m_customData["herbsmoking.mortar.quality_points.v3"] = qualityPoints.ToString("R", CultureInfo.InvariantCulture);
-            mortar.m_customData["herbsmoking.mortar.quality_possible.v3"] = qualityPossible.ToString("R", CultureInfo.InvariantCulture);
+            mortar.m_customData[MortarRegistry.ProgressKey] = accumulated.ToString("R", CultureInfo.InvariantCulture);
+            mortar.m_customData[MortarRegistry.QualityPointsKey] = qualityPoints.ToString("R", CultureInfo.InvariantCulture);
+            mortar.m_customData[MortarRegistry.QualityPossibleKey] = qualityPossible.ToString("R", CultureInfo.InvariantCulture);
         }
 
         /// <summary>
@@ -457,9 +457,9 @@ namespace ValheimHerbSmoking
         {
             if (mortar == null)
                 return;
-            mortar.m_customData.Remove("herbsmoking.mortar.progress.v3");
-            mortar.m_customData.Remove("herbsmoking.mortar.quality_points.v3");
-            mortar.m_customData.Remove("herbsmoking.mortar.quality_possible.v3");
+            mortar.m_customData.Remove(MortarRegistry.ProgressKey);
+            mortar.m_customData.Remove(MortarRegistry.QualityPointsKey);
+            mortar.m_customData.Remove(MortarRegistry.QualityPossibleKey);
             accumulated = qualityPoints = qualityPossible = 0f;
         }
 
@@ -662,7 +662,7 @@ namespace ValheimHerbSmoking
             ItemDrop.ItemData source = player.GetInventory().GetAllItems().Find(candidate => candidate.m_dropPrefab?.name == prefabName);
             if (source == null || !player.GetInventory().RemoveOneItem(source))
                 return false;
-            mortar.m_customData["herbsmoking.mortar.slot.v1"] = prefabName;
+            mortar.m_customData[MortarRegistry.SlotKey] = prefabName;
             ClearAttemptState();
             player.GetInventory().m_onChanged?.Invoke();
             return true;
@@ -680,7 +680,7 @@ namespace ValheimHerbSmoking
                 return false;
             if (!player.GetInventory().ContainsItem(item) || !player.GetInventory().RemoveOneItem(item))
                 return false;
-            mortar.m_customData["herbsmoking.mortar.slot.v1"] = prefabName;
+            mortar.m_customData[MortarRegistry.SlotKey] = prefabName;
             ClearAttemptState();
             player.GetInventory().m_onChanged?.Invoke();
             player.Message(MessageHud.MessageType.Center, MortarRegistry.DisplayName(prefabName) + " loaded into the mortar.");
@@ -742,7 +742,7 @@ namespace ValheimHerbSmoking
                 return;
             // A partly ground bud cannot be taken back. Only an untouched bud is returned to the
             // inventory.
-            if (ReadFloat(mortar, "herbsmoking.mortar.progress.v3") > 0.01f)
+            if (ReadFloat(mortar, MortarRegistry.ProgressKey) > 0.01f)
             {
                 player.Message(MessageHud.MessageType.Center, "This bud has already been ground. Finish it before removing it.");
                 return;
@@ -758,7 +758,7 @@ namespace ValheimHerbSmoking
             // never loses the bud.
             if (player.GetInventory().AddItem(prefab, 1))
             {
-                mortar.m_customData.Remove("herbsmoking.mortar.slot.v1");
+                mortar.m_customData.Remove(MortarRegistry.SlotKey);
                 ClearAttemptState();
                 player.GetInventory().m_onChanged?.Invoke();
             }

@@ -54,7 +54,7 @@ internal sealed class PipePerformance : MonoBehaviour
     private void TracePose(float elapsed, string phase)
     {
         // Tracing covers only the local player between 3.8 s and 6.5 s.
-        if(!TraceEnabled || player!=Player.m_localPlayer || elapsed<3.8f || elapsed>4f+2.5f) return;
+        if(!TraceEnabled || player!=Player.m_localPlayer || elapsed<3.8f || elapsed>AuthoredDuration+2.5f) return;
         if(phase=="native") { if(Time.frameCount==traceFrame) return; traceFrame=Time.frameCount; }
         Animator animator=GetComponentInChildren<Animator>();
         var visual=animator.GetComponent<CharacterAnimEvent>();
@@ -294,7 +294,7 @@ internal sealed class PipePerformance : MonoBehaviour
         int pipeIndex=PipeAssets.Bones.Length;
         Transform hand=bones[Array.IndexOf(PipeAssets.Bones,"RightHand")];
         Place(pipe.transform,hand,PipeAssets.Sample(pipeIndex,elapsed));
-        pipe.SetActive(elapsed<4);
+        pipe.SetActive(elapsed<AuthoredDuration);
         Place(emberLight.transform,pipe.transform,PipeAssets.Sample(pipeIndex+1,elapsed));
         emberLight.transform.position+=pipe.transform.up*.025f;
         // The prop hierarchy's root flip also parented and rolled the smoke components 180 degrees.
@@ -335,8 +335,8 @@ internal sealed class PipePerformance : MonoBehaviour
         // about e⁻¹ ≈ 0.37.
         float flare=Mathf.Exp(-Mathf.Pow((elapsed-InhaleStart)/.28f,2));
         PipeAssets.SetCharge(pipe,true,ignited,1+flare*1.5f);
-        emberLight.intensity=ignited&&elapsed<4?.18f+flare*.07f:0;
-        var bowlEmission=bowlSmoke.emission;bowlEmission.rateOverTime=ignited&&elapsed<4?105+flare*70:0;
+        emberLight.intensity=ignited&&elapsed<AuthoredDuration?.18f+flare*.07f:0;
+        var bowlEmission=bowlSmoke.emission;bowlEmission.rateOverTime=ignited&&elapsed<AuthoredDuration?105+flare*70:0;
         // Exhaled smoke ramps up over 3.5–3.8 s and fades over 6.1–7.5 s.
         var mouthEmission=mouthSmoke.emission;mouthEmission.rateOverTime=elapsed>=3.5f&&elapsed<7.5f?65*Mathf.SmoothStep(0,1,(elapsed-3.5f)/.3f)*(1-Mathf.SmoothStep(0,1,(elapsed-6.1f)/1.4f)):0;
         if(elapsed>=ReuseDelay){if(view.IsOwner())view.GetZDO().Set(StartKey,0L);StopVisual();}

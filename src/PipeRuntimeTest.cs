@@ -109,7 +109,7 @@ internal static class PipeRuntimeTest
         {
             // Clearing the performance start in the ZDO keeps a test interrupted mid-inhale from
             // leaving a performance that resumes or blocks later pipe use.
-            p.GetComponent<ZNetView>().GetZDO().Set("herbsmoking.performance.start", 0L);
+            p.GetComponent<ZNetView>().GetZDO().Set(PipePerformance.StartKey, 0L);
             p.SetWalk(originalWalk);
             inventoryField.SetValue(p, original);
             foreach (string n in StatusRegistry.AllNames) p.GetSEMan().RemoveStatusEffect(n.GetStableHashCode(), true);

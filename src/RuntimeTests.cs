@@ -79,9 +79,9 @@ internal sealed class RuntimeTests : ConsoleCommand {
                 Check(Vector3.Distance(a.P,c.P)<0.0001f && Quaternion.Angle(a.Q,c.Q)<0.1f,$"Mortar circular blend continuity {bone}");
             }
             Check(mortarItem.m_shared.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeapon, "Mortar must be a two-handed tool");
-            mortarItem.m_customData["herbsmoking.mortar.slot.v1"]="HerbSmoking_RawBlack";
+            mortarItem.m_customData[MortarRegistry.SlotKey]="HerbSmoking_RawBlack";
             Check(MortarRegistry.Contents(mortarItem)=="HerbSmoking_RawBlack"&&MortarRegistry.RawToGround("HerbSmoking_RawBlack")=="HerbSmoking_CuredBlack","Mortar slot/refining mapping");
-            mortarItem.m_customData.Remove("herbsmoking.mortar.slot.v1");
+            mortarItem.m_customData.Remove(MortarRegistry.SlotKey);
             foreach (var name in StatusRegistry.Names) Check(db.GetStatusEffect(name.GetStableHashCode()) is SmokeEffect, $"Smoke effect missing: {name}");
             Report(context, "PASS herb_validate: identities, vanilla isolation, mortar refining, cultivation costs, vegetation and effects.");
         } catch (Exception ex) { Report(context, "FAIL herb_validate: " + ex.Message); }
@@ -150,7 +150,7 @@ internal sealed class RuntimeTests : ConsoleCommand {
             // Two-handed mortar inventory state is owned by the item and must survive serialization.
             Check(testInventory.AddItem(db.GetItemPrefab("HerbSmoking_MortarAndPestle"), 1), "Mortar grant");
             var mortar = testInventory.GetAllItems().First(i => i.m_dropPrefab.name == "HerbSmoking_MortarAndPestle");
-            mortar.m_customData["herbsmoking.mortar.slot.v1"] = "HerbSmoking_RawMist";
+            mortar.m_customData[MortarRegistry.SlotKey] = "HerbSmoking_RawMist";
             var inventoryPackage = new ZPackage(); testInventory.Save(inventoryPackage);
             var mortarRoundtrip = new Inventory("Mortar roundtrip", null, 8, 4);
             mortarRoundtrip.Load(new ZPackage(inventoryPackage.GetArray()));
