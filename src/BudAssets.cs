@@ -86,7 +86,7 @@ internal static class BudAssets
 
         // The Tankard's first non-particle material supplies a shader the game already renders
         // correctly; First throws if none exists.
-        Material template = Jotunn.Managers.PrefabManager.Instance.GetPrefab("Tankard")
+        Material template = PrefabManager.Instance.GetPrefab("Tankard")
             .GetComponentsInChildren<MeshRenderer>(true)
             .SelectMany(renderer => renderer.sharedMaterials)
             .First(material => material && material.shader && !material.shader.name.Contains("Particles"));

@@ -126,14 +126,11 @@ namespace ValheimHerbSmoking
         if (iconMaterial) UnityEngine.Object.Destroy(iconMaterial);
       }
 
-      // The anchor is the mesh bounds centre scaled by the same 1.5 as the visual, so the motes
-      // sit in the middle of the rendered herb.
-      Vector3 anchor = mesh!.bounds.center;
-      anchor *= 1.5f;
-
       GameObject motes = new("GroundHerbEffects");
       motes.transform.SetParent(attach, false);
-      motes.transform.localPosition = anchor;
+      // The anchor is the mesh bounds centre scaled by the same 1.5 as the visual, so the motes
+      // sit in the middle of the rendered herb.
+      motes.transform.localPosition = mesh!.bounds.center * 1.5f;
       motes.AddComponent<HerbMoteCloud>().Configure(itemName);
     }
     /// <summary>

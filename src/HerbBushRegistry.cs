@@ -148,7 +148,7 @@ namespace ValheimHerbSmoking
       // Remove any previous compositor so reloading never accumulates hidden emitters.
       Transform? visual = FindHarvestVisual(bush)?.transform;
       if (visual != null)
-        foreach (Transform transform in visual.GetComponentsInChildren<Transform>(true).Where(transform => transform != visual.transform && (transform.name == "HerbDiscoveryMotes" || transform.name == "BudLocalMotes")).OrderByDescending(transform => HierarchyDepth(transform)).ToArray())
+        foreach (Transform transform in visual.GetComponentsInChildren<Transform>(true).Where(transform => transform != visual && (transform.name == "HerbDiscoveryMotes" || transform.name == "BudLocalMotes")).OrderByDescending(transform => HierarchyDepth(transform)).ToArray())
           if (transform) UnityEngine.Object.DestroyImmediate(transform.gameObject);
 
       Color discoveryColor = HerbMoteCloud.ColorFor(rawItemName);

@@ -552,7 +552,7 @@ namespace ValheimHerbSmoking
 
             // Fonts are looked up by name on every GUI pass. If no matching font exists, each
             // falls back to the HUD font, or the skin default if that is null too.
-            Font valheimFont = Hud.instance?.GetComponentsInChildren<UnityEngine.UI.Text>(true)
+            Font valheimFont = Hud.instance?.GetComponentsInChildren<Text>(true)
                 .Select(text => text.font).FirstOrDefault(font => font != null);
             Font[] allFonts = Resources.FindObjectsOfTypeAll<Font>();
             Font boldFont = allFonts.FirstOrDefault(font => font != null &&

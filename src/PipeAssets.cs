@@ -74,7 +74,7 @@ namespace ValheimHerbSmoking
       Frames[f]=new Pose[bones+4];
       for(int i=0;i<bones+4;i++) Frames[f][i]=new Pose{P=Point(r),Q=new Quaternion(r.ReadSingle(),r.ReadSingle(),r.ReadSingle(),r.ReadSingle())};
      }
-    Material source=Jotunn.Managers.PrefabManager.Instance.GetPrefab("Tankard").GetComponentsInChildren<MeshRenderer>(true)
+    Material source=PrefabManager.Instance.GetPrefab("Tankard").GetComponentsInChildren<MeshRenderer>(true)
       .SelectMany(renderer=>renderer.sharedMaterials).First(m=>m && m.shader && !m.shader.name.Contains("Particles"));
     Shader shader=source.shader; Plugin.Log.LogInfo("Pipe material shader: "+shader.name);
     Wood=new Material(source){name="Pipe authored wood",mainTexture=Texture("pipe_albedo.png"),color=Color.white};

@@ -325,7 +325,7 @@ internal sealed class PipePerformance : MonoBehaviour
             // The charge must still match the strain that started the performance. Otherwise
             // nothing is consumed.
             if(sourceItem==null || PipeRegistry.Charge(sourceItem)!=effectName){view.GetZDO().Set(StartKey,0L);StopVisual();return;}
-            var effect=ObjectDB.instance.GetStatusEffect(StringExtensionMethods.GetStableHashCode(effectName));
+            var effect=ObjectDB.instance.GetStatusEffect(effectName.GetStableHashCode());
             if(effect==null || (player.GetSEMan().GetStatusEffect(effect.NameHash())==null && !effect.CanAdd(player))){view.GetZDO().Set(StartKey,0L);StopVisual();return;}
             // Any earlier failure aborts before changing the dried material.
             PipeRegistry.Consume(sourceItem);player.GetInventory().m_onChanged?.Invoke();

@@ -50,7 +50,7 @@ namespace ValheimHerbSmoking
                 StartCoroutine(RunRequestedTests());
         }
 
-        private System.Collections.IEnumerator RunRequestedTests()
+        private IEnumerator RunRequestedTests()
         {
             // Polls until a local player, the console and the scene exist. The extra 3 seconds
             // then let the world settle.
