@@ -9,7 +9,6 @@ public class Renderer : Component
 {
     Material[] m_Materials = Array.Empty<Material>();
     [NonSerialized] readonly HashSet<Material> m_Owned = new();
-    [NonSerialized] readonly MaterialPropertyBlock m_Block = new();
 
     public bool enabled { get; set; } = true;
     public bool forceRenderingOff { get; set; }
@@ -35,7 +34,8 @@ public class Renderer : Component
     }
     public Material material { get { Material[] m = materials; return m.Length > 0 ? m[0] : null; } set => sharedMaterial = value; }
 
-    public void SetPropertyBlock(MaterialPropertyBlock properties) { m_Block.Clear(); if (properties != null) foreach (var kv in properties.m_Values) m_Block.m_Values[kv.Key] = kv.Value; }
+    /// <summary>Nothing is drawn, so per-renderer overrides are not kept.</summary>
+    public void SetPropertyBlock(MaterialPropertyBlock properties) { }
 
     /// <summary>World-space box around the mesh bounds.</summary>
     public Bounds bounds

@@ -79,9 +79,9 @@ public sealed class ParticleSystemRenderer : Renderer
 [RequireComponent(typeof(ParticleSystemRenderer))]
 public sealed class ParticleSystem : Component
 {
-    float m_Duration = 5f, m_Radius = 1f, m_Angle = 25f;
-    bool m_Loop = true, m_PlayOnAwake = true, m_EmissionOn = true;
-    MinMaxCurve m_StartLifetime = 5f, m_StartSpeed = 5f, m_StartSize = 1f, m_StartRotation, m_RateOverTime = 10f;
+    float m_Radius = 1f, m_Angle = 25f;
+    bool m_Loop = true;
+    MinMaxCurve m_StartLifetime = 5f, m_StartSpeed = 5f, m_StartSize = 1f, m_RateOverTime = 10f;
     MinMaxGradient m_StartColor = Color.white;
     ParticleSystemSimulationSpace m_Space;
     ParticleSystemShapeType m_ShapeType = ParticleSystemShapeType.Cone;
@@ -117,12 +117,12 @@ public sealed class ParticleSystem : Component
         {
             float r = (float)m_Rng.NextDouble();
             Vector3 dir = Quaternion.Euler(0f, 0f, r * 360f) * Quaternion.Euler((float)m_Rng.NextDouble() * (m_ShapeType == ParticleSystemShapeType.Cone ? m_Angle : 0f), 0f, 0f) * Vector3.forward;
-            float lifetime = m_StartLifetime.Evaluate(r);
+            float lifetime = m_StartLifetime.constant;
             m_Particles.Add(new Particle
             {
-                position = world ? transform.position : Vector3.zero, velocity = (world ? transform.rotation * dir : dir) * m_StartSpeed.Evaluate(r),
-                startLifetime = lifetime, remainingLifetime = lifetime, startSize = m_StartSize.Evaluate(r), rotation = m_StartRotation.Evaluate(r) * Mathf.Rad2Deg,
-                startColor = m_StartColor.Evaluate(r), randomSeed = (uint)m_Rng.Next(),
+                position = world ? transform.position : Vector3.zero, velocity = (world ? transform.rotation * dir : dir) * m_StartSpeed.constant,
+                startLifetime = lifetime, remainingLifetime = lifetime, startSize = m_StartSize.constant,
+                startColor = m_StartColor.color, randomSeed = (uint)m_Rng.Next(),
             });
         }
     }
@@ -135,39 +135,31 @@ public sealed class ParticleSystem : Component
     }
     public void SetParticles(Particle[] particles) => SetParticles(particles, particles.Length);
 
-    void OnEnable() { if (m_PlayOnAwake && !m_Playing) Play(false); }
+    void OnEnable() { if (!m_Playing) Play(false); }
 
     public struct Particle
     {
         public Vector3 position, velocity;
-        public float remainingLifetime, startLifetime, startSize, rotation;
+        public float remainingLifetime, startLifetime, startSize;
         public Color32 startColor;
         public uint randomSeed;
     }
 
-    /// <summary>A constant, or a random pick between two constants.</summary>
+    /// <summary>A constant; the mod sets no curves or ranges.</summary>
     [Serializable]
     public struct MinMaxCurve
     {
-        float m_ConstantMin, m_ConstantMax;
-        bool m_Random;
-        public MinMaxCurve(float constant) : this() => m_ConstantMax = constant;
-        public MinMaxCurve(float min, float max) : this() { m_ConstantMin = min; m_ConstantMax = max; m_Random = true; }
-        public float constant { get => m_ConstantMax; set => m_ConstantMax = value; }
-        public float Evaluate(float lerpFactor) => m_Random ? Mathf.Lerp(m_ConstantMin, m_ConstantMax, lerpFactor) : m_ConstantMax;
+        public MinMaxCurve(float constant) => this.constant = constant;
+        public float constant { get; set; }
         public static implicit operator MinMaxCurve(float constant) => new(constant);
     }
 
-    /// <summary>A colour, or a random pick between two colours.</summary>
+    /// <summary>A colour; the mod sets no gradients or ranges.</summary>
     [Serializable]
     public struct MinMaxGradient
     {
-        Color m_ColorMin, m_ColorMax;
-        bool m_Random;
-        public MinMaxGradient(Color color) : this() => m_ColorMax = color;
-        public MinMaxGradient(Color min, Color max) : this() { m_ColorMin = min; m_ColorMax = max; m_Random = true; }
-        public Color color { get => m_ColorMax; set => m_ColorMax = value; }
-        public Color Evaluate(float lerpFactor) => m_Random ? Color.Lerp(m_ColorMin, m_ColorMax, lerpFactor) : m_ColorMax;
+        public MinMaxGradient(Color color) => this.color = color;
+        public Color color { get; set; }
         public static implicit operator MinMaxGradient(Color color) => new(color);
     }
 
@@ -175,9 +167,7 @@ public sealed class ParticleSystem : Component
     {
         readonly ParticleSystem s;
         internal MainModule(ParticleSystem system) => s = system;
-        public float duration { get => s.m_Duration; set => s.m_Duration = value; }
         public bool loop { get => s.m_Loop; set => s.m_Loop = value; }
-        public bool playOnAwake { get => s.m_PlayOnAwake; set => s.m_PlayOnAwake = value; }
         public MinMaxCurve startLifetime { get => s.m_StartLifetime; set => s.m_StartLifetime = value; }
         public MinMaxCurve startSpeed { get => s.m_StartSpeed; set => s.m_StartSpeed = value; }
         public MinMaxCurve startSize { get => s.m_StartSize; set => s.m_StartSize = value; }
@@ -190,7 +180,6 @@ public sealed class ParticleSystem : Component
     {
         readonly ParticleSystem s;
         internal EmissionModule(ParticleSystem system) => s = system;
-        public bool enabled { get => s.m_EmissionOn; set => s.m_EmissionOn = value; }
         public MinMaxCurve rateOverTime { get => s.m_RateOverTime; set => s.m_RateOverTime = value; }
     }
 

@@ -285,12 +285,11 @@ public sealed class Shader : Object
     }
 }
 
-/// <summary>Keeps the values and keywords set on it; unset values read as the shader's defaults.</summary>
+/// <summary>Keeps the values set on it; unset values read as the shader's defaults. Nothing is drawn, so shader keywords are not kept.</summary>
 public class Material : Object
 {
     Shader m_Shader;
     Dictionary<string, object> m_Values = new();
-    List<string> m_Keywords = new();
     int m_RenderQueue = -1;
     static Material s_default;
 
@@ -299,7 +298,6 @@ public class Material : Object
     {
         (m_Shader, m_RenderQueue, doubleSidedGI, name) = (source.m_Shader, source.m_RenderQueue, source.doubleSidedGI, source.name);
         m_Values = new Dictionary<string, object>(source.m_Values);
-        m_Keywords = new List<string>(source.m_Keywords);
     }
     internal static Material Default => s_default ? s_default : s_default = new Material(Shader.Find("Standard")) { name = "Default-Material" };
 
@@ -309,8 +307,8 @@ public class Material : Object
     public int renderQueue { get => m_RenderQueue >= 0 ? m_RenderQueue : m_Shader ? m_Shader.renderQueue : 2000; set => m_RenderQueue = value; }
     public bool doubleSidedGI { get; set; }
 
-    public void EnableKeyword(string keyword) { if (!m_Keywords.Contains(keyword)) m_Keywords.Add(keyword); }
-    public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
+    public void EnableKeyword(string keyword) { }
+    public void DisableKeyword(string keyword) { }
     /// <summary>True for values set on this material and for the properties its shader declares.</summary>
     public bool HasProperty(string name) => m_Values.ContainsKey(name) || (m_Shader && m_Shader.m_Defaults.ContainsKey(name));
 
@@ -325,14 +323,8 @@ public class Material : Object
     public Texture GetTexture(string name) => Value(name) is Texture t && t ? t : null;
 }
 
-/// <summary>Per-renderer overrides of material values.</summary>
+/// <summary>Per-renderer overrides of material values; nothing is drawn, so they are not kept.</summary>
 public sealed class MaterialPropertyBlock
 {
-    internal readonly Dictionary<string, object> m_Values = new();
-    public void Clear() => m_Values.Clear();
-    public void SetColor(string name, Color value) => m_Values[name] = value;
-    public void SetFloat(string name, float value) => m_Values[name] = value;
-    public void SetTexture(string name, Texture value) => m_Values[name] = value;
-    public Color GetColor(string name) => m_Values.TryGetValue(name, out object v) && v is Color c ? c : default;
-    public float GetFloat(string name) => m_Values.TryGetValue(name, out object v) && v is float f ? f : 0f;
+    public void SetColor(string name, Color value) { }
 }

@@ -113,7 +113,7 @@ public static class ValheimWorld
         zones.m_vegetation.Add(new ZoneSystem.ZoneVegetation
         {
             m_name = "BlueberryBush", m_prefab = bush, m_biome = Heightmap.Biome.BlackForest, m_min = 2f, m_max = 6f,
-            m_minAltitude = 1f, m_maxTilt = 25f, m_groupSizeMin = 2, m_groupSizeMax = 5, m_groupRadius = 4f, m_inForest = true,
+            m_minAltitude = 1f, m_maxTilt = 25f, m_groupSizeMin = 2, m_groupSizeMax = 5, m_groupRadius = 4f,
         });
         Singleton<Console>("_Console");
         Singleton<MessageHud>("_MessageHud");

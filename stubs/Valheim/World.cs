@@ -33,13 +33,11 @@ public class ZoneSystem : MonoBehaviour
         public bool m_enable = true;
         public float m_min;
         public float m_max = 10f;
-        public float m_scaleMax = 1f;
         public Heightmap.Biome m_biome;
         public float m_minAltitude = -1000f, m_maxAltitude = 1000f;
-        public float m_minTilt, m_maxTilt = 90f;
+        public float m_maxTilt = 90f;
         public int m_groupSizeMin = 1, m_groupSizeMax = 1;
         public float m_groupRadius;
-        public bool m_inForest;
 
         public ZoneVegetation Clone() => (ZoneVegetation)MemberwiseClone();
     }
